@@ -1,0 +1,12 @@
+/*
+ * Declares spawn origin choices, numbered from zero in order.
+ */
+namespace JaldaTor.Players;
+
+public enum SpawnOrigin
+{
+    Map,
+    OtherSet,
+    New,
+    Placed
+}
