@@ -1,11 +1,12 @@
 /*
  * Entry point of the mod. On load it keeps the logger, hands the config file to the settings
- * window, the weapon randomiser, the win rules and the map modifiers, and then applies the Harmony
+ * window, the weapon randomiser, the win rules, the map modifiers and the extra player slots, and then applies the Harmony
  * patch classes found in this assembly.
  */
 using BepInEx;
 using BepInEx.Logging;
 using JaldaTor.Modifiers;
+using JaldaTor.Players;
 using JaldaTor.Rules;
 using JaldaTor.UI;
 using JaldaTor.Weapons;
@@ -30,6 +31,7 @@ public class Plugin : BaseUnityPlugin
         WeaponRandomizer.Init(Config);
         WinRules.Init(Config);
         MapModifiers.Init(Config);
+        MorePlayers.Init(Config);
 
         var harmony = new Harmony(Guid);
         // Each class is patched on its own, so a patch whose target no longer matches only logs an

@@ -10,13 +10,6 @@ using System.Linq;
 
 namespace JaldaTor.Weapons;
 
-internal enum PickOrder
-{
-    FullRandom,
-    WeightedRandom,
-    CycleRandom
-}
-
 internal class WeaponPicker(Func<double> random)
 {
     private const double WeightPerRepeat = 0.25;

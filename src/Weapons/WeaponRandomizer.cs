@@ -18,26 +18,6 @@ using UnityEngine.SceneManagement;
 
 namespace JaldaTor.Weapons;
 
-internal enum RandomMode
-{
-    Vanilla,
-    SameWeaponPerRound,
-    MixedWeapons,
-    Combos
-}
-
-internal enum WeaponTheme
-{
-    AllWeapons,
-    ExplosivesOnly,
-    FastGuns,
-    OneShotKills,
-    MeleeOnly,
-    ShotgunsOnly,
-    AutomaticsOnly,
-    DualWield
-}
-
 /// <summary>
 /// Replaces the weapons spawners give, depending on the chosen mode, and re-picks them every round.
 /// </summary>
