@@ -9,6 +9,7 @@
 using BepInEx.Configuration;
 using FishNet;
 using HarmonyLib;
+using JaldaTor.Modifiers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
