@@ -119,12 +119,16 @@ public static class Session
             client.PlayerSteamID = 76561190000000000UL + (ulong)id;
             SteamLobby.Instance.players.Add(client.PlayerSteamID);
         }
+        if (_scenesHooked) return;
+        _scenesHooked = true;
         SceneManager.sceneLoaded += (scene, _) =>
         {
             if (Maps.Contains(scene.name)) BuildMap();
             else if (scene.name == SceneMotor.VictoryScene) BuildVictory();
         };
     }
+
+    private static bool _scenesHooked;
 
     // A manager of the game on its own object, kept across scene loads as the game keeps it.
     private static T Keep<T>() where T : Component
