@@ -28,15 +28,24 @@ public static class Session
         Say("main menu");
         SceneManager.LoadScene(SceneMotor.MainMenuScene);
         Host.Frames(5);
-
-        Say("lobby with 6 players");
-        OpenLobby();
-        Host.Frames(10);
-        Say("pressing F4 (settings window)");
+        Say("pressing F4 in the main menu (no lobby widgets: the settings window)");
         Host.Press(KeyCode.F4);
         Host.Frames(3);
         Console.WriteLine($"[Example] settings window shows {Host.GuiControls.Count} controls");
         foreach (var setting in new[] { "MatchWinByTwo", "RoundWinByTwo", "Enabled", "MultiplePerMap" }) Tick(setting);
+        Host.Press(KeyCode.F4);
+        Host.Frames(3);
+
+        Say("lobby with 6 players");
+        OpenLobby();
+        Host.Frames(90);
+        Say("pressing F4 in the lobby (the menu built from the lobby's widgets)");
+        Host.Press(KeyCode.F4);
+        Host.Frames(3);
+        var menu = GameObject.Find("JaldaTorMenu");
+        Console.WriteLine("[Example] lobby menu " + (menu == null ? "not open" : "open with "
+            + menu.GetComponentsInChildren<UnityEngine.UI.Toggle>(true).Length + " toggles and "
+            + menu.GetComponentsInChildren<TMPro.TMP_Dropdown>(true).Length + " dropdowns"));
         Host.Press(KeyCode.F4);
         Host.Frames(3);
 
