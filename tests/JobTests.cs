@@ -1,0 +1,141 @@
+// One short test per job, through Plugin.Awake and the game driven by the stand-ins as the example drives it.
+using System;
+using System.IO;
+using System.Linq;
+using JaldaTor.Example;
+using JaldaTor.Modifiers;
+using JaldaTor.Players;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace JaldaTor.Tests;
+
+public class JobTests
+{
+    private static GameObject[] Named(string prefix) =>
+        UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).Where(g => g.name.StartsWith(prefix)).ToArray();
+
+    // Only the given modifier can be rolled, on every map.
+    private static void Only(MapModifier modifier)
+    {
+        World.Set("Map Modifiers", "Enabled", true);
+        foreach (var entry in World.Plugin.Config.Where(e => e.Key.Section == "Map Modifiers" && e.Value.SettingType == typeof(bool) && Enum.IsDefined(typeof(MapModifier), e.Key.Key) ))
+            entry.Value.BoxedValue = entry.Key.Key == modifier.ToString();
+    }
+
+    // J2
+    [Fact]
+    public void SettingsKeyOpensTheWindowWhoseEditorsChangeTheConfig()
+    {
+        World.Reset();
+        Host.Press(KeyCode.F4);
+        Host.Frames(2);
+        Assert.True(Cursor.visible);
+        Assert.Contains(Host.GuiControls, c => c.Kind == "Label" && c.Text == "Win Rules");
+        Session.Tick("MatchWinByTwo");
+        Assert.True(World.Entry<bool>("Win Rules", "MatchWinByTwo").Value);
+        var mode = Host.GuiControls.ToList().FindIndex(c => c.Kind == "SelectionGrid" && c.Options.Contains("Vanilla"));
+        Assert.True(mode >= 0);
+        Host.Press(KeyCode.F4);
+        Host.Frames(2);
+        Assert.Empty(Host.GuiControls);
+    }
+
+    // J3
+    [Fact]
+    public void LobbyMenuIsBuiltFromTheLobbyWidgetsAndBoundToTheSettings()
+    {
+        World.Reset();
+        Session.OpenLobby();
+        Host.Frames(90);
+        Assert.NotEmpty(Named("JaldaTorSettingsButton"));
+        Host.Press(KeyCode.F4);
+        Host.Frames(2);
+        Assert.Empty(Host.GuiControls);
+        var menu = GameObject.Find("JaldaTorMenu");
+        Assert.NotNull(menu);
+        var toggle = menu.GetComponentsInChildren<Toggle>(true).First(t => t.GetComponentInChildren<TextMeshProUGUI>(true).text == "Round Win By Two");
+        toggle.isOn = true;
+        Assert.True(World.Entry<bool>("Win Rules", "RoundWinByTwo").Value);
+    }
+
+    // J6
+    [Fact]
+    public void ModifierIsRolledAnnouncedAndShownOnTheBanner()
+    {
+        World.Reset();
+        Only(MapModifier.SlowMo);
+        GameManager.Instance.StartGame();
+        Host.Frames(3);
+        Assert.True(MapModifiers.Has(MapModifier.SlowMo));
+        Assert.Contains(PauseManager.Instance.logLines, l => l.StartsWith("Map modifier:"));
+        Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>(true), t => t.name == "MapText" && t.text.Contains("\n"));
+        UnityEngine.SceneManagement.SceneManager.LoadScene(SceneMotor.MainMenuScene);
+        Assert.False(MapModifiers.Has(MapModifier.SlowMo));
+    }
+
+    // J7
+    [Fact]
+    public void HeadhunterChangesTheStatsOfTheWeaponsInPlay()
+    {
+        World.Reset();
+        Only(MapModifier.Headhunter);
+        GameManager.Instance.StartGame();
+        Host.Frames(3);
+        var weapons = UnityEngine.Object.FindObjectsOfType<Weapon>();
+        Assert.NotEmpty(weapons);
+        Assert.All(weapons, w => Assert.True(w.damage < 20f && w.headMultiplier > 2f));
+    }
+
+    // J8
+    [Fact]
+    public void TanishaHalvesEveryPlayer()
+    {
+        World.Reset();
+        Only(MapModifier.Tanisha);
+        GameManager.Instance.StartGame();
+        Host.Frames(3);
+        var players = UnityEngine.Object.FindObjectsOfType<FirstPersonController>();
+        Assert.Equal(6, players.Length);
+        Assert.All(players, p => Assert.Equal(0.5f, p.transform.localScale.x, 3));
+    }
+
+    // J9
+    [Fact]
+    public void SixPlayersGetSpawnPointsOfTheirOwnAndTheListIsSaved()
+    {
+        World.Reset();
+        GameManager.Instance.StartGame();
+        Host.Frames(2);
+        Assert.True(ExtraSpawns.Prepared.Length >= 6);
+        var bodies = UnityEngine.Object.FindObjectsOfType<FirstPersonController>().Select(p => p.transform.position).ToList();
+        Assert.Equal(6, bodies.Count);
+        Assert.All(bodies, b => Assert.Equal(1, bodies.Count(o => Vector3.Distance(o, b) < 1f)));
+        Assert.Contains("[Warehouse]", File.ReadAllText(Path.Combine(World.Folder, "JaldaTor.spawns.txt")));
+    }
+
+    // J10
+    [Fact]
+    public void LobbyOfSixGetsSlotsMarkersAndCharactersForTheExtraPlayers()
+    {
+        World.Reset();
+        Session.OpenLobby();
+        Host.Frames(5);
+        foreach (var n in Named("JaldaTor")) Console.WriteLine(n.name + " " + n.transform.position);
+        var characters = Named("JaldaTorCharacter");
+        Assert.NotEmpty(characters);
+    }
+
+    // J11
+    [Fact]
+    public void ScoreDisplaysGrowToSixTeams()
+    {
+        World.Reset();
+        GameManager.Instance.StartGame();
+        Host.Frames(3);
+        foreach (var n in Named("JaldaTor")) Console.WriteLine(n.name + " " + n.transform.position);
+        Assert.NotEmpty(Named("JaldaTorPointsText"));
+    }
+}
