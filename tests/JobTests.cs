@@ -96,7 +96,7 @@ public class JobTests
         World.Reset();
         Only(MapModifier.Tanisha);
         GameManager.Instance.StartGame();
-        Host.Frames(3);
+        Host.Frames(60);
         var players = UnityEngine.Object.FindObjectsOfType<FirstPersonController>();
         Assert.Equal(6, players.Length);
         Assert.All(players, p => Assert.Equal(0.5f, p.transform.localScale.x, 3));
@@ -116,16 +116,25 @@ public class JobTests
         Assert.Contains("[Warehouse]", File.ReadAllText(Path.Combine(World.Folder, "JaldaTor.spawns.txt")));
     }
 
-    // J10
+    // J10: slots 4 and 5 stand left and right of the host's side of the row, their plates and characters follow
+    // them; with Preview on, the two empty slots of both rows get stand-in cards.
     [Fact]
-    public void LobbyOfSixGetsSlotsMarkersAndCharactersForTheExtraPlayers()
+    public void LobbyOfSixPlacesTheExtraSlotsAndPreviewFillsEight()
     {
         World.Reset();
-        Session.OpenLobby();
-        Host.Frames(5);
-        foreach (var n in Named("JaldaTor")) Console.WriteLine(n.name + " " + n.transform.position);
-        var characters = Named("JaldaTorCharacter");
-        Assert.NotEmpty(characters);
+        var lobby = Session.OpenLobby();
+        Host.Frames(2);
+        var homes = Enumerable.Range(0, 4).Select(id => lobby.Slot(id, false).position).ToList();
+        Host.Frames(90);
+        Assert.Equal(homes, Enumerable.Range(0, 4).Select(id => lobby.Slot(id, false).position));
+        float X(string name) => Named(name).First().transform.position.x;
+        Assert.True(X("JaldaTorSlot5") < 0f && X("JaldaTorSlot6") > 0f);
+        Assert.True(X("JaldaTorMarker5") < 0f && X("JaldaTorMarker6") > 0f);
+        Assert.True(X("JaldaTorCharacter5") < 0f && X("JaldaTorCharacter6") > 0f);
+        Assert.Empty(Named("JaldaTorStandIn"));
+        World.Set("Players", "Preview", true);
+        Host.Frames(3);
+        Assert.Equal(4, Named("JaldaTorStandIn").Length);
     }
 
     // J11
