@@ -147,14 +147,18 @@ public static class Session
         return go.AddComponent<T>();
     }
 
-    // The lobby scene: the game's lobby controller builds its own menu, row and previews.
+    // The lobby scene: the game's lobby controller builds its own menu, rows and previews.
     public static LobbyController OpenLobby()
     {
         SceneManager.LoadScene("Lobby");
-        return new GameObject("LobbyController").AddComponent<LobbyController>();
+        var lobby = new GameObject("LobbyController").AddComponent<LobbyController>();
+        // The game keeps its lobby menu across maps: its tab row is the in-game tab screen.
+        UnityEngine.Object.DontDestroyOnLoad(lobby.gameObject);
+        lobby.transform.Find("Canvas/" + LobbyController.TabScreenName).gameObject.AddComponent<TabScreen>();
+        return lobby;
     }
 
-    // A map: a floor, walls, four duel and four team spawn points, weapon spawners, the tab screen and the points HUD.
+    // A map: a floor, walls, four duel and four team spawn points, weapon spawners and the points HUD.
     public static void BuildMap()
     {
         var floor = new GameObject("Floor", typeof(BoxCollider));
@@ -177,7 +181,6 @@ public static class Session
         }
         for (var i = 0; i < 3; i++)
             new GameObject("ItemSpawner" + i).AddComponent<ItemSpawner>().transform.position = new Vector3(-6f + 6f * i, 0.5f, 0f);
-        new GameObject("TabScreen", typeof(RectTransform)).AddComponent<TabScreen>();
         new GameObject("MatchPoitnsHUD", typeof(RectTransform)).AddComponent<MatchPoitnsHUD>();
     }
 

@@ -137,14 +137,23 @@ public class JobTests
         Assert.Equal(4, Named("JaldaTorStandIn").Length);
     }
 
-    // J11
+    // J11: the points HUD and the tab scores show teams 5 and 6; the victory leaderboard and rematch names fit six.
     [Fact]
-    public void ScoreDisplaysGrowToSixTeams()
+    public void ScoreDisplaysShowSixPlayers()
     {
         World.Reset();
+        Session.OpenLobby();
+        Host.Frames(5);
         GameManager.Instance.StartGame();
+        for (var take = 0; take < 3; take++) GameManager.Instance.EndTake(4);
         Host.Frames(3);
-        foreach (var n in Named("JaldaTor")) Console.WriteLine(n.name + " " + n.transform.position);
-        Assert.NotEmpty(Named("JaldaTorPointsText"));
+        string Text(string name) => Named(name).First().GetComponent<TMP_Text>().text;
+        Assert.Equal("1/5", Text("JaldaTorPointsText5"));
+        Assert.Equal("0/5", Text("JaldaTorPointsText6"));
+        Assert.Equal("1", Text("JaldaTorScore5"));
+        SceneMotor.Instance.ServerEndGameScene();
+        Host.Frames(2);
+        Assert.Equal(4f / 6f, Named("Cells").Single().transform.localScale.x, 3);
+        Assert.True(Named("PlayersText").Single().GetComponent<TMP_Text>().enableAutoSizing);
     }
 }
