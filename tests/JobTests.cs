@@ -116,6 +116,20 @@ public class JobTests
         Assert.Contains("[Warehouse]", File.ReadAllText(Path.Combine(World.Folder, "JaldaTor.spawns.txt")));
     }
 
+    // J9: callers move an added point (placed and saved from then on); the map's own points are not moved.
+    [Fact]
+    public void MovedSpawnPointIsPlacedAndSaved()
+    {
+        World.Reset();
+        GameManager.Instance.StartGame();
+        var added = ExtraSpawns.Prepared.First(p => ExtraSpawns.OriginOf(p) == SpawnOrigin.New);
+        var own = ExtraSpawns.Prepared.First(p => ExtraSpawns.OriginOf(p) == SpawnOrigin.Map);
+        Assert.False(ExtraSpawns.Move(own, new Vector3(1f, 0.2f, 1f), 0f));
+        Assert.True(ExtraSpawns.Move(added, new Vector3(5f, 0.2f, 5f), 90f));
+        Assert.Equal(SpawnOrigin.Placed, ExtraSpawns.OriginOf(added));
+        Assert.Contains("Placed 5.00 0.20 5.00 90", File.ReadAllText(Path.Combine(World.Folder, "JaldaTor.spawns.txt")));
+    }
+
     // J10: slots 4 and 5 stand left and right of the host's side of the row, their plates and characters follow
     // them; with Preview on, the two empty slots of both rows get stand-in cards.
     [Fact]

@@ -351,7 +351,7 @@ internal static class WeaponRandomizer
 
         private static void Postfix()
         {
-            if (_dumped || SpawnerManager.AllWeapons == null) return;
+            if (_dumped || SpawnerManager.AllWeapons == null || SpawnerManager.AllWeapons.Length == 0) return;
             _dumped = true;
 
             var lines = new StringBuilder("# name used in config | name shown in game | weapon type | hands | damage | speed | jump | wall jumps\n");
