@@ -303,6 +303,12 @@ public class WeaponTests
         var thrower = new GameObject("Thrower", typeof(DualLauncher));
         thrower.AddComponent<ItemBehaviour>().weaponName = "Big Thrower";
         var plain = new GameObject("Plain");
+        // A populate with no weapons yet writes nothing, so the first one that has them still does.
+        var stored = SpawnerManager.WeaponPrefabs.ToList();
+        SpawnerManager.WeaponPrefabs.Clear();
+        SpawnerManager.PopulateAllWeapons();
+        Assert.False(File.Exists(path));
+        SpawnerManager.WeaponPrefabs.AddRange(stored);
         SpawnerManager.WeaponPrefabs.AddRange(new[] { thrower, plain });
 
         SpawnerManager.PopulateAllWeapons();
