@@ -132,9 +132,12 @@ public class LobbyController : MonoBehaviour
         characters.SetParent(transform, false);
         markers.SetParent(transform, false);
         previews = new AboubiPreviewLobby[4];
+        // World units per picture pixel at the previews' depth (6 in front of the camera), so that the camera
+        // shows each preview and marker above its lobby slot.
+        var perPixel = 2f * 6f * Mathf.Tan(30f * Mathf.Deg2Rad) * (1920f / 1080f) / 1920f;
         for (var id = 0; id < 4; id++)
         {
-            var x = (Place(id) - 1.5f) * 1.5f;
+            var x = (8f + (Place(id) - 1.5f) * 183.3f) * perPixel;
             var preview = new GameObject("Preview" + id);
             preview.transform.SetParent(characters, false);
             preview.transform.localPosition = new Vector3(x, 0.5f, 0f);
