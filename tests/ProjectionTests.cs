@@ -142,6 +142,9 @@ public class ProjectionTests
         Assert.True(slope > 0f);
         for (int id = 0; id < count; id++)
             Assert.InRange(shown[id], slope * slots[id] + offset - Tolerance, slope * slots[id] + offset + Tolerance);
+        // Each character stands over its own tab card.
+        for (int id = 0; id < count; id++)
+            Assert.InRange(shown[id], slots[id] - row.Spacing / 2, slots[id] + row.Spacing / 2);
     }
 
     [Fact]
