@@ -61,6 +61,36 @@ public class JobTests
         Assert.True(World.Entry<bool>("Win Rules", "RoundWinByTwo").Value);
     }
 
+    // J3: the weapon picker of the lobby menu: check / uncheck all and one weapon's box edit the excluded set.
+    [Fact]
+    public void LobbyMenuWeaponPickerEditsTheExcludedWeapons()
+    {
+        World.Reset();
+        World.Set("Weapons", "Mode", JaldaTor.Weapons.RandomMode.MixedWeapons);
+        Session.OpenLobby();
+        Host.Frames(90);
+        Host.Press(KeyCode.F4);
+        Host.Frames(2);
+        Button Click(string label)
+        {
+            var button = GameObject.Find("JaldaTorMenu").GetComponentsInChildren<Button>(true)
+                .First(b => b.GetComponentInChildren<TextMeshProUGUI>(true).text.StartsWith(label));
+            button.onClick.Invoke();
+            Host.Frames(1);
+            return button;
+        }
+        Click("Show allowed weapons");
+        Click("Uncheck all");
+        Assert.Equal(Session.WeaponNames.Order(), JaldaTor.Weapons.WeaponRandomizer.Excluded().Order());
+        GameObject.Find("JaldaTorMenu").GetComponentsInChildren<Toggle>(true)
+            .First(t => t.GetComponentInChildren<TextMeshProUGUI>(true).text == "GLOCK").isOn = true;
+        Assert.DoesNotContain("Glock", JaldaTor.Weapons.WeaponRandomizer.Excluded());
+        Assert.Equal(9, JaldaTor.Weapons.WeaponRandomizer.Excluded().Count);
+        Assert.Contains(GameObject.Find("JaldaTorMenu").GetComponentsInChildren<TextMeshProUGUI>(true), t => t.text == "Hide allowed weapons (1/10)");
+        Click("Check all");
+        Assert.Empty(JaldaTor.Weapons.WeaponRandomizer.Excluded());
+    }
+
     // J6
     [Fact]
     public void ModifierIsRolledAnnouncedAndShownOnTheBanner()

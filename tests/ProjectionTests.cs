@@ -104,21 +104,21 @@ public class ProjectionTests
         var crop = tab.uvRect;
         float slot2 = SlotX(lobby, 2, false), slot3 = SlotX(lobby, 3, false);
         float home2 = Find("Marker2").localPosition.x, home3 = Find("Marker3").localPosition.x;
-        ManualLogSource.Lines.Clear();
+        var logged = ManualLogSource.Lines.Count;
         Host.Frames(60);
 
-        Assert.Single(ManualLogSource.Lines, l => l.Contains("Lobby plates") && l.Contains("no picture"));
-        Assert.Single(ManualLogSource.Lines, l => l.Contains("Lobby characters") && l.Contains("no picture"));
+        Assert.Single(ManualLogSource.Lines.Skip(logged), l => l.Contains("Lobby plates") && l.Contains("no picture"));
+        Assert.Single(ManualLogSource.Lines.Skip(logged), l => l.Contains("Lobby characters") && l.Contains("no picture"));
         Assert.Equal(crop, tab.uvRect);
 
         // A projection of its own over the lobby row is not ready either, and warns once.
         var row = new LobbyLayout.Row(lobby.Slot(0, false), lobby.clientPosition, 8f, 960f, 183.3f, 183.3f, -290f);
         var projection = new SlotProjection(row, "test", LobbyController.PreviewLayer, id => Vector3.zero);
-        ManualLogSource.Lines.Clear();
+        logged = ManualLogSource.Lines.Count;
         Assert.False(projection.Ready());
         Assert.False(projection.Ready());
         Assert.Null(projection.Picture);
-        Assert.Single(ManualLogSource.Lines, l => l.Contains("Lobby test"));
+        Assert.Single(ManualLogSource.Lines.Skip(logged), l => l.Contains("Lobby test"));
 
         // The plates stay where the unmeasured layout puts them: on the line through the game's plates two and
         // three, at the fraction their slot has between slots two and three.
