@@ -78,7 +78,7 @@ public static class Session
     {
         var index = Host.GuiControls.ToList().FindIndex(c => c.Kind == "Toggle" && c.Text == " " + key);
         if (index < 0) throw new InvalidOperationException("The settings window shows no toggle for " + key);
-        Host.Act(index, !(bool)Host.GuiControls[index].Value);
+        Host.Act(index, true);
         Host.Frames(2);
         Console.WriteLine($"[Example] ticked {key} in the settings window: now {Host.GuiControls[index].Value}");
     }
