@@ -56,11 +56,11 @@ public static class Session
         {
             Host.Frames(5);
             // Rounds go to teams 0 and 1 in turn up to 4 all (win by two then raises the target), then team 0 pulls away.
-            var total = ScoreManager.Instance.GetPoints(0) + ScoreManager.Instance.GetPoints(1);
+            var score = ScoreManager.Instance;
+            var total = score.GetPoints(0) + score.GetPoints(1);
             var winner = total < 8 ? total % 2 : 0;
             Console.WriteLine($"[Example] take {++takes} on {SceneManager.GetActiveScene().name}: team {winner} wins");
             GameManager.Instance.EndTake(winner);
-            var score = ScoreManager.Instance;
             Console.WriteLine($"[Example] points: " + string.Join(", ", GameManager.Instance.GetConnectedTeams().Select(t => $"team {t} = {score.GetPoints(t)}")) + $" of {SceneMotor.Instance.roundAmount}");
         }
 

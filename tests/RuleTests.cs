@@ -24,6 +24,27 @@ internal static class Match
         for (var id = 0; id < 6; id++) ScoreManager.Instance.SetTeam(id, id % 2);
     }
 
+    // A match of two teams with match win-by-two on and one take a round; returns the chosen goal.
+    public static int StartWinByTwo()
+    {
+        World.Reset();
+        World.Set("Win Rules", "MatchWinByTwo", true);
+        TwoTeams();
+        ScoreManager.Instance.takesToWinRound = 1;
+        GameManager.Instance.StartGame();
+        return SceneMotor.Instance.roundAmount;
+    }
+
+    // The teams win rounds in turn until both stand one short of the goal.
+    public static void TieAtMatchPoint(int goal)
+    {
+        while (Points(1) < goal - 1)
+        {
+            Take(0);
+            Take(1);
+        }
+    }
+
     public static void Take(int team)
     {
         GameManager.Instance.EndTake(team);
@@ -42,13 +63,8 @@ public class WinRuleTests
     [Fact]
     public void MatchGoalIsRaisedOnATieAtMatchPointAndRestoredAtTheEnd()
     {
-        World.Reset();
-        World.Set("Win Rules", "MatchWinByTwo", true);
-        Match.TwoTeams();
-        ScoreManager.Instance.takesToWinRound = 1;
+        var goal = Match.StartWinByTwo();
         var motor = SceneMotor.Instance;
-        var goal = motor.roundAmount;
-        GameManager.Instance.StartGame();
 
         // Alternate until team 0 is one short of the goal and team 1 two short.
         while (Match.Points(0) < goal - 1)
@@ -88,18 +104,9 @@ public class WinRuleTests
     [Fact]
     public void LeavingWhileRaisedRestoresTheChosenGoal()
     {
-        World.Reset();
-        World.Set("Win Rules", "MatchWinByTwo", true);
-        Match.TwoTeams();
-        ScoreManager.Instance.takesToWinRound = 1;
+        var goal = Match.StartWinByTwo();
         var motor = SceneMotor.Instance;
-        var goal = motor.roundAmount;
-        GameManager.Instance.StartGame();
-        while (Match.Points(1) < goal - 1)
-        {
-            Match.Take(0);
-            Match.Take(1);
-        }
+        Match.TieAtMatchPoint(goal);
         Assert.Equal(goal + 1, motor.roundAmount);
 
         motor.ServerLeaveGameScene();
@@ -110,18 +117,9 @@ public class WinRuleTests
     [Fact]
     public void RoundAmountSetByTheHostReplacesTheChosenGoal()
     {
-        World.Reset();
-        World.Set("Win Rules", "MatchWinByTwo", true);
-        Match.TwoTeams();
-        ScoreManager.Instance.takesToWinRound = 1;
+        var goal = Match.StartWinByTwo();
         var motor = SceneMotor.Instance;
-        var goal = motor.roundAmount;
-        GameManager.Instance.StartGame();
-        while (Match.Points(1) < goal - 1)
-        {
-            Match.Take(0);
-            Match.Take(1);
-        }
+        Match.TieAtMatchPoint(goal);
         Assert.Equal(goal + 1, motor.roundAmount);
 
         motor.RpcLogic___CmdChangeRoundAmount_2166136261(goal + 4);

@@ -92,7 +92,8 @@ public class LobbyController : MonoBehaviour
         // Home places: ids 2, 0, 1, 3 from left to right, around the row's centre.
         var lobby = Stretched("Lobby", canvas);
         var tab = Stretched(TabScreenName, canvas);
-        var slots = Enumerable.Range(0, 4).Select(id => Anchor(lobby, id, 8f, 183.3f, -290f)).ToArray();
+        const float lobbyCenter = 8f, lobbySpacing = 183.3f;
+        var slots = Enumerable.Range(0, 4).Select(id => Anchor(lobby, id, lobbyCenter, lobbySpacing, -290f)).ToArray();
         var tabSlots = Enumerable.Range(0, 4).Select(id => Anchor(tab, id, 30f, 345f, 0f)).ToArray();
         hostPosition = slots[0];
         clientPosition = slots.Skip(1).ToArray();
@@ -137,7 +138,7 @@ public class LobbyController : MonoBehaviour
         var perPixel = 2f * 6f * Mathf.Tan(30f * Mathf.Deg2Rad) * (1920f / 1080f) / 1920f;
         for (var id = 0; id < 4; id++)
         {
-            var x = (8f + (Place(id) - 1.5f) * 183.3f) * perPixel;
+            var x = (lobbyCenter + (Place(id) - 1.5f) * lobbySpacing) * perPixel;
             var preview = new GameObject("Preview" + id);
             preview.transform.SetParent(characters, false);
             preview.transform.localPosition = new Vector3(x, 0.5f, 0f);
