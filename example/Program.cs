@@ -93,8 +93,8 @@ public static class Session
         return manager.AddComponent<Plugin>();
     }
 
-    // The game's lasting managers on a lobby host (server and client), the weapon prefabs and the connected players;
-    // player 0 is the local one. Each sceneLoaded for a map builds that map.
+    // The game's lasting managers on a lobby host (server and client), the weapon and grenade prefabs and the
+    // connected players; player 0 is the local one. Each sceneLoaded for a map builds that map.
     public static void StartHost(int players)
     {
         var network = Keep<NetworkManager>();
@@ -110,13 +110,15 @@ public static class Session
         Keep<ChatBroadcast>();
         foreach (var name in WeaponNames)
         {
-            var prefab = new GameObject(name, typeof(BoxCollider));
+            var prefab = Host.Asset(name);
+            prefab.AddComponent<BoxCollider>();
             prefab.AddComponent<ItemBehaviour>().weaponName = name;
             prefab.AddComponent<Weapon>();
-            prefab.SetActive(false);
-            UnityEngine.Object.DontDestroyOnLoad(prefab);
             SpawnerManager.WeaponPrefabs.Add(prefab);
         }
+        var grenade = Host.Asset("Grenade").AddComponent<PhysicsGrenade>();
+        grenade.explosionVfx = Host.Asset("Explosion");
+        grenade.explosionClip = new AudioClip { name = "Explosion" };
         for (var id = 0; id < players; id++)
         {
             var go = new GameObject("ClientInstance" + id);

@@ -46,6 +46,7 @@ public class EffectTests
         return weapon;
     }
 
+    // The bodies made while it is on have double health: from the map's start, or from the take it is added on.
     [Fact]
     public void JuggernautDoublesHealthSoAHundredAndFiftyIsSurvived()
     {
@@ -54,6 +55,20 @@ public class EffectTests
         Assert.All(Enumerable.Range(0, 6), id => Assert.Equal(200f, Health(id).fullHealth));
         Health(1).TakeDamage(150f, Body(0).transform);
         Assert.Equal(50f, Health(1).health);
+
+        // A map with Slow Mo, then one with Kickback and Juggernaut drawn in that order (the seed decides it):
+        // Juggernaut comes with the second take.
+        Only(MapModifier.SlowMo);
+        SceneMotor.Instance.ServerRestartGameScene();
+        World.Set("Map Modifiers", "Juggernaut", true);
+        World.Set("Map Modifiers", "Kickback", true);
+        World.Set("Map Modifiers", "MultiplePerMap", true);
+        UnityEngine.Random.InitState(0);
+        GameManager.Instance.StartGame();
+        Assert.False(MapModifiers.Has(MapModifier.Juggernaut));
+        GameManager.Instance.EndTake(0);
+        Assert.True(MapModifiers.Has(MapModifier.Juggernaut));
+        Assert.All(Enumerable.Range(0, 6), id => Assert.Equal(200f, Health(id).health));
     }
 
     // The killer is topped back up to full, once per victim.
@@ -69,6 +84,12 @@ public class EffectTests
         Health(0).TakeDamage(30f, Body(2).transform);
         Health(1).sync___set_value_killer(Body(0).transform, true);
         Assert.Equal(70f, Health(0).health);
+
+        // The next take of the map: a new body for each life, so the same player killed again pays out again.
+        GameManager.Instance.EndTake(0);
+        Health(0).TakeDamage(50f, Body(2).transform);
+        Health(1).TakeDamage(100f, Body(0).transform);
+        Assert.Equal(100f, Health(0).health);
     }
 
     // A hit makes the owner drop what it holds; other bodies are left to their own clients.
@@ -120,9 +141,8 @@ public class EffectTests
     public void SlowMoHalvesProjectileSpeed()
     {
         Start(MapModifier.SlowMo);
-        var bullet = new GameObject("Bullet");
+        var bullet = Host.Asset("Bullet");
         bullet.AddComponent<BumpBullet>();
-        bullet.SetActive(false);
         var launcher = new GameObject("Launcher").AddComponent<DualLauncher>();
         launcher.projectile = bullet;
         launcher.needsAmmo = false;
@@ -222,23 +242,35 @@ public class EffectTests
         Assert.Contains(Enumerable.Range(1, 5), id => Vector3.Distance(new Vector3(now.x, 0f, now.z), new Vector3(before[id].x, 0f, before[id].z)) < 1f);
     }
 
-    // A dead player leaves a grenade that goes off after its fuse and kills the players next to the body.
+    // A dead player leaves a copy of the game's plain grenade that goes off after its fuse: its effect and sound
+    // where it lies, and the players next to the body killed. Killed again in a later take, the player leaves another.
     [Fact]
     public void HappyEndingGrenadeKillsThoseNearTheBody()
     {
         Start(MapModifier.HappyEnding);
-        var at = new Vector3(20f, 0.1f, 20f);
-        Move(Body(2), at);
-        Move(Body(3), at + Vector3.right);
-        Health(2).TakeDamage(500f, Body(0).transform);
-        Host.Frames(30);
-        Assert.True(Health(3).health > 0f);
-        Host.Frames(90);
-        Assert.True(Health(3).health <= 0f);
-        var far = Enumerable.Range(0, 6).Where(id => Vector3.Distance(Body(id).transform.position, at) > 6f).ToList();
-        Assert.NotEmpty(far);
-        Assert.All(far, id => Assert.True(Health(id).health > 0f));
-        Assert.Contains(PauseManager.Instance.logLines, l => l.Contains("<b>Player4</b> was blown up by <b>Player3</b>"));
+        var template = Resources.FindObjectsOfTypeAll<PhysicsGrenade>().Single(g => !g.gameObject.scene.IsValid());
+        for (var take = 0; take < 2; take++)
+        {
+            var at = new Vector3(20f, 0.1f, 20f);
+            Move(Body(2), at);
+            Move(Body(3), at + Vector3.right);
+            Health(2).TakeDamage(500f, Body(0).transform);
+            Host.Frames(30);
+            Assert.True(Health(3).health > 0f);
+            var rest = UnityEngine.Object.FindObjectsOfType<PhysicsGrenade>().Single().transform.position;
+            var played = SoundManager.Instance.played.Count;
+            Host.Frames(90);
+            Assert.True(Health(3).health <= 0f);
+            Assert.Equal(template.explosionClip, SoundManager.Instance.played.Skip(played).Single());
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<Transform>(), t => t.name == "Explosion(Clone)" && t.position == rest);
+            var far = Enumerable.Range(0, 6).Where(id => Vector3.Distance(Body(id).transform.position, at) > 6f).ToList();
+            Assert.NotEmpty(far);
+            Assert.All(far, id => Assert.True(Health(id).health > 0f));
+            Assert.Equal(take + 1, PauseManager.Instance.logLines.Count(l => l.Contains("<b>Player4</b> was blown up by <b>Player3</b>")));
+            // The grenade that the blown-up player leaves goes off before the next take.
+            Host.Frames(90);
+            GameManager.Instance.EndTake(0);
+        }
     }
 
     // Bodies of the other players get the see-through material; the local player's own body does not.

@@ -44,8 +44,9 @@ internal static class World
         Host.Frames(2);
     }
 
+    // The root objects of the scenes and the prefab assets.
     public static IEnumerable<GameObject> Roots() =>
-        Object.FindObjectsOfType<Transform>(true).Where(t => t.parent == null).Select(t => t.gameObject).ToList();
+        Resources.FindObjectsOfTypeAll<Transform>().Where(t => t.parent == null).Select(t => t.gameObject).ToList();
 
     public static ConfigEntry<T> Entry<T>(string section, string key) =>
         (ConfigEntry<T>)Plugin.Config.First(e => e.Key.Section == section && e.Key.Key == key).Value;

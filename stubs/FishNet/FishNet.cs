@@ -105,8 +105,6 @@ namespace FishNet.Managing.Server
         {
             if (nob == null || nob.IsSpawned) return;
             nob.SpawnedId = nob.GetInstanceID();
-            // A spawned object is live on every peer, a copy of a stored (inactive) prefab too.
-            nob.gameObject.SetActive(true);
             var behaviours = nob.GetComponentsInChildren<NetworkBehaviour>(true);
             if (NetworkManager.IsServer) foreach (var b in behaviours) b.OnStartServer();
             if (NetworkManager.IsClient) foreach (var b in behaviours) b.OnStartClient();

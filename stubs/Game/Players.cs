@@ -1,7 +1,8 @@
 // Stand-in for the game's player classes (client instances, player bodies: movement, health, hands, setup; spawn
 // points and the player manager): plain working replacement written from the plug-in's needs, not the game's code.
 // A ClientInstance (kept across scene loads) stands for a connected player; its PlayerSpawner makes the player's
-// body in the map at the start of each take, from `playerPrefab` or, without one, a default body built here.
+// body in the map at the start of each take (a new one for each life), from `playerPrefab` or, without one, a
+// default body built here.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -50,28 +51,16 @@ public class PlayerSpawner : NetworkBehaviour
     public FirstPersonController player;
     public GameObject playerPrefab;
 
-    // Makes the body at the given place, or brings the existing one back to life there.
+    // Makes a new body at the given place for each life, as the game does; the body of the last life is despawned.
     public void SpawnPlayer(Vector3 position, Quaternion rotation)
     {
-        if (player == null)
-        {
-            var body = playerPrefab != null ? Instantiate(playerPrefab, position, rotation) : NewBody(position, rotation);
-            body.SetActive(true);
-            player = body.GetComponent<FirstPersonController>();
-            player.IsOwner = IsOwner;
-            var values = body.GetComponent<PlayerValues>();
-            if (values != null) values.sync___set_value_playerClient(GetComponent<ClientInstance>(), true);
-            if (InstanceFinder.ServerManager != null) InstanceFinder.ServerManager.Spawn(body);
-        }
-        if (player.TryGetComponent(out PlayerHealth health))
-        {
-            health.RpcLogic___ChangeKilledState_1140765316(false);
-            health.sync___set_value_health(health.fullHealth, true);
-        }
-        player.characterController.enabled = false;
-        player.Teleport(position, 0f);
-        player.transform.rotation = rotation;
-        player.characterController.enabled = true;
+        if (player != null) player.Despawn();
+        var body = playerPrefab != null ? Instantiate(playerPrefab, position, rotation) : NewBody(position, rotation);
+        player = body.GetComponent<FirstPersonController>();
+        player.IsOwner = IsOwner;
+        var values = body.GetComponent<PlayerValues>();
+        if (values != null) values.sync___set_value_playerClient(GetComponent<ClientInstance>(), true);
+        if (InstanceFinder.ServerManager != null) InstanceFinder.ServerManager.Spawn(body);
     }
 
     // A body: a character controller, a camera at eye height with hold points, a skinned body with a head bone

@@ -1,7 +1,7 @@
 // Stand-in for the game's weapon classes (weapon list, spawners, dispenser, droppers, weapons, projectiles, grenades,
 // sound): plain working replacement written from the plug-in's needs, not the game's code.
-// The host registers weapon prefabs in SpawnerManager.WeaponPrefabs (objects kept out of scene loads, e.g. with
-// DontDestroyOnLoad and inactive); spawners copy them into the map with Instantiate and spawn them on the network.
+// The host registers weapon prefabs (prefab assets, see Host.Asset) in SpawnerManager.WeaponPrefabs; spawners copy
+// them into the map with Instantiate and spawn them on the network.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -43,7 +43,6 @@ public class SpawnerManager : MonoBehaviour
     public static GameObject SpawnCopy(GameObject prefab, Vector3 position, Quaternion rotation)
     {
         var copy = Instantiate(prefab, position, rotation);
-        copy.SetActive(true);
         if (InstanceFinder.ServerManager != null) InstanceFinder.ServerManager.Spawn(copy);
         return copy;
     }
@@ -257,29 +256,12 @@ public class RebondBalle : Projectile
     public override void Initialize(Vector3 d, float speed, float life, GameObject owner, GameObject weapon) => Launch(d, speed, life, owner, weapon);
 }
 
-// A grenade lying in the world: after `fuse` seconds it shows its explosion, plays its sound and hurts the
-// players within `radius` (a stun grenade hurts nobody).
+// A grenade of the game's (frag, stun or plain), with its explosion effect and sound.
 public class PhysicsGrenade : MonoBehaviour
 {
     private bool fragGrenade, stunGrenade;
-    private GameObject explosionVfx;
-    private AudioClip explosionClip;
-    public float fuse = 3f, radius = 4f, damage = 100f;
-    private float explodeAt;
-
-    private void Start() => explodeAt = Time.time + fuse;
-
-    private void Update()
-    {
-        if (Time.time < explodeAt) return;
-        if (explosionVfx != null) Instantiate(explosionVfx, transform.position, Quaternion.identity);
-        if (explosionClip != null && SoundManager.Instance != null) SoundManager.Instance.PlaySound(explosionClip);
-        if (!stunGrenade)
-            foreach (var victim in FindObjectsOfType<PlayerHealth>())
-                if (Vector3.Distance(victim.transform.position + Vector3.up, transform.position) <= radius)
-                    victim.TakeDamage(fragGrenade ? damage * 1.5f : damage, transform);
-        Destroy(gameObject);
-    }
+    public GameObject explosionVfx;
+    public AudioClip explosionClip;
 }
 
 // Plays the game's one-shot sounds through its AudioSource; `played` lists them in order.

@@ -111,7 +111,8 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
-        public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        // A prefab asset (in no scene) is never active in a hierarchy.
+        public bool activeInHierarchy => _activeSelf && (transform.parent == null ? sceneHandle != 0 : transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
         public bool CompareTag(string t) => tag == t;
 
@@ -481,8 +482,9 @@ namespace UnityEngine
 
     public static class Resources
     {
-        // Every live object of the type, inactive ones (such as prefabs the host keeps) included.
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Host.AllComponents(true).OfType<T>().ToArray();
+        // Every object of the type: inactive ones and prefab assets included.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
+            Host.gameObjects.SelectMany(g => g.components).Where(c => !c.destroyed).OfType<T>().ToArray();
     }
 
     public static class Debug
@@ -500,6 +502,16 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>(), released = new HashSet<KeyCode>();
         private static readonly List<(Object target, float at)> doomed = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+
+        // A prefab asset, as the editor makes them: in no scene, so it gets no frame calls and only
+        // Resources.FindObjectsOfTypeAll finds it; Instantiate gives an active copy in the active scene. Children are
+        // parented to it before their components are added.
+        public static GameObject Asset(string name)
+        {
+            var go = new GameObject(name);
+            go.sceneHandle = 0;
+            return go;
+        }
 
         // Queues a press of the key: GetKeyDown answers true in the next frame only.
         public static void Press(KeyCode key) => pressed.Add(key);
@@ -562,8 +574,9 @@ namespace UnityEngine
         private static IEnumerable<MonoBehaviour> Live() =>
             gameObjects.ToList().SelectMany(g => g.components.OfType<MonoBehaviour>().ToList()).Where(b => b.live);
 
+        // The components of the loaded scenes, prefab assets left out.
         internal static IEnumerable<Component> AllComponents(bool includeInactive) =>
-            gameObjects.Where(g => !g.destroyed && (includeInactive || g.activeInHierarchy))
+            gameObjects.Where(g => !g.destroyed && (includeInactive ? g.scene.IsValid() : g.activeInHierarchy))
                 .SelectMany(g => g.components).Where(c => !c.destroyed).ToList();
 
         internal static IEnumerable<GameObject> Hierarchy(GameObject root)
