@@ -1,7 +1,7 @@
 /*
  * Entry point of the mod. On load it keeps the logger, hands the config file to the settings
- * window, the weapon randomiser, the win rules, the map modifiers and the extra player slots, and then applies the Harmony
- * patch classes found in this assembly.
+ * window, the weapon randomiser, the win rules, the map modifiers and the extra player slots, and
+ * then applies the Harmony patch classes found in this assembly.
  */
 using BepInEx;
 using BepInEx.Logging;

@@ -64,12 +64,12 @@ internal class SlotProjection(LobbyLayout.Row row, string name, int layer, Func<
     }
 
     /// <summary>
-    /// The world point at the depth and height of <paramref name="home"/> that the camera shows
+    /// The world point at the depth and height of <paramref name="point"/> that the camera shows
     /// where slot <paramref name="id"/> stands in the row.
     /// </summary>
-    public Vector3 Target(int id, Vector3 home)
+    public Vector3 Target(int id, Vector3 point)
     {
-        Vector3 view = _camera.WorldToViewportPoint(home);
+        Vector3 view = _camera.WorldToViewportPoint(point);
         view.x = ToView(new Vector2(_slope * row.X(id) + _offset, 0f)).x;
         return _camera.ViewportToWorldPoint(view);
     }

@@ -218,7 +218,7 @@ internal class SettingsWindow : MonoBehaviour
 
         // The list only exists once the game's gear has loaded, but the window can be
         // open before then
-        var summary = all == null ? "" : " (" + (all.Length - excluded.Count) + " of " + all.Length + " allowed)";
+        var summary = all == null ? "" : " (" + all.Count(w => !excluded.Contains(w.name)) + " of " + all.Length + " allowed)";
         // Drawn with the button style, so it works as a foldout header that stays pressed while
         // open.
         _showWeaponList = GUILayout.Toggle(_showWeaponList, " Choose which weapons are allowed" + summary, GUI.skin.button);

@@ -1,7 +1,8 @@
 // Stand-in for Unity's object model and frame loop (Object, GameObject, Component, Behaviour, MonoBehaviour,
 // Transform, RectTransform, coroutines, Time, Input, Screen, Cursor, Random, Resources, scenes): plain working
 // replacement written from the plug-in's calls, not Unity's code. `Host` is this stand-in's own door for the
-// program that plays the engine's part (the example, the tests): it runs frames and queues key presses.
+// program that plays the engine's part (the example, the tests): it runs frames, queues key presses and makes
+// prefab assets.
 using System;
 using System.Collections;
 using System.Collections.Generic;
