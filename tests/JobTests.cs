@@ -161,16 +161,16 @@ public class JobTests
     }
 
     // J10: slots 4 and 5 stand left and right of the host's side of the row, their plates and characters follow
-    // them; with Preview on, the two empty slots of both rows get stand-in cards.
+    // them; with Preview on, the two empty slots of both rows get stand-in cards. Back at four players, the four
+    // slots are at the game's places and the plates at the game's scale.
     [Fact]
     public void LobbyOfSixPlacesTheExtraSlotsAndPreviewFillsEight()
     {
         World.Reset();
         var lobby = Session.OpenLobby();
-        Host.Frames(2);
         var homes = Enumerable.Range(0, 4).Select(id => lobby.Slot(id, false).position).ToList();
+        var scales = Enumerable.Range(0, 4).Select(id => Named("Marker" + id).Single().transform.localScale).ToList();
         Host.Frames(90);
-        Assert.Equal(homes, Enumerable.Range(0, 4).Select(id => lobby.Slot(id, false).position));
         float X(string name) => Named(name).First().transform.position.x;
         Assert.True(X("JaldaTorSlot5") < 0f && X("JaldaTorSlot6") > 0f);
         Assert.True(X("JaldaTorMarker5") < 0f && X("JaldaTorMarker6") > 0f);
@@ -179,6 +179,13 @@ public class JobTests
         World.Set("Players", "Preview", true);
         Host.Frames(3);
         Assert.Equal(4, Named("JaldaTorStandIn").Length);
+
+        World.Set("Players", "Preview", false);
+        SteamLobby.Instance.maxPlayers = 4;
+        foreach (var id in new[] { 4, 5 }) UnityEngine.Object.DestroyImmediate(ClientInstance.playerInstances[id].gameObject);
+        Host.Frames(3);
+        Assert.Equal(homes, Enumerable.Range(0, 4).Select(id => lobby.Slot(id, false).position));
+        Assert.Equal(scales, Enumerable.Range(0, 4).Select(id => Named("Marker" + id).Single().transform.localScale));
     }
 
     // J11: the points HUD and the tab scores show teams 5 and 6; the victory leaderboard and rematch names fit six.

@@ -227,15 +227,18 @@ public class TeamIdDropdown : MonoBehaviour
     }
 }
 
-// The marker under a lobby slot; it is lit while a player has the slot. Its id is its place among its siblings.
+// The marker under a lobby slot; it is lit while a player has the slot, and each frame it takes back the scale it
+// was made with. Its id is its place among its siblings.
 public class PopulateMenuSlots : MonoBehaviour
 {
     private int id;
     private MeshRenderer marker;
+    private Vector3 scale;
 
     private void Awake()
     {
         marker = GetComponent<MeshRenderer>();
+        scale = transform.localScale;
         var parent = transform.parent;
         if (parent == null) return;
         for (var i = 0; i < parent.childCount; i++)
@@ -246,6 +249,7 @@ public class PopulateMenuSlots : MonoBehaviour
     private void Update()
     {
         if (marker != null) marker.enabled = ClientInstance.playerInstances.ContainsKey(id);
+        transform.localScale = scale;
     }
 }
 
