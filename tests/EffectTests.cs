@@ -9,18 +9,10 @@ namespace JaldaTor.Tests;
 
 public class EffectTests
 {
-    // Only the given modifier can be rolled, on every map.
-    private static void Only(MapModifier modifier)
-    {
-        World.Set("Map Modifiers", "Enabled", true);
-        foreach (var entry in World.Plugin.Config.Where(e => e.Key.Section == "Map Modifiers" && e.Value.SettingType == typeof(bool) && Enum.IsDefined(typeof(MapModifier), e.Key.Key)))
-            entry.Value.BoxedValue = entry.Key.Key == modifier.ToString();
-    }
-
     private static void Start(MapModifier modifier, int frames = 3)
     {
         World.Reset();
-        Only(modifier);
+        World.Only(modifier);
         GameManager.Instance.StartGame();
         Host.Frames(frames);
         Assert.True(MapModifiers.Has(modifier));
@@ -76,14 +68,16 @@ public class EffectTests
     public void LooseGripDropsTheOwnersWeaponOnAHit()
     {
         Start(MapModifier.LooseGrip);
-        var mine = Armed(0);
+        var right = Armed(0);
+        var left = Armed(0);
         var theirs = Armed(1);
         Health(0).TakeDamage(10f, Body(1).transform);
         Health(1).TakeDamage(10f, Body(0).transform);
         Assert.False(Hands(0).sync___get_value_hasObjectInHand());
         Assert.Null(Hands(0).sync___get_value_objInHand());
-        Assert.Null(mine.transform.parent);
-        Assert.Null(mine.playerController);
+        // Both hands are free again: the two dropped weapons can be taken back, one into each hand.
+        Assert.True(Hands(0).PickUp(right.gameObject));
+        Assert.True(Hands(0).PickUp(left.gameObject));
         Assert.True(Hands(1).sync___get_value_hasObjectInHand());
         Assert.Same(theirs.gameObject, Hands(1).sync___get_value_objInHand());
     }
@@ -197,7 +191,7 @@ public class EffectTests
     {
         World.Reset();
         foreach (var prefab in SpawnerManager.WeaponPrefabs) prefab.layer = 7;
-        Only(MapModifier.CamePrepared);
+        World.Only(MapModifier.CamePrepared);
         GameManager.Instance.StartGame();
         Host.Frames(40);
         var held = Hands(0).sync___get_value_objInHand();
@@ -246,7 +240,9 @@ public class EffectTests
     public void ICanSeeYouAddsTheXrayMaterialToOtherBodies()
     {
         Start(MapModifier.ICanSeeYou, 30);
-        foreach (var setup in UnityEngine.Object.FindObjectsOfType<PlayerSetup>())
+        var setups = UnityEngine.Object.FindObjectsOfType<PlayerSetup>();
+        Assert.Equal(6, setups.Length);
+        foreach (var setup in setups)
         {
             var marked = setup.GetComponentsInChildren<SkinnedMeshRenderer>(true)
                 .Any(r => r.sharedMaterials.Any(m => m != null && m.name.StartsWith("JaldaTorXray")));

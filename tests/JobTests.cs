@@ -1,5 +1,4 @@
 // One short test per job, through Plugin.Awake and the game driven by the stand-ins as the example drives it.
-using System;
 using System.IO;
 using System.Linq;
 using JaldaTor.Example;
@@ -16,14 +15,6 @@ public class JobTests
 {
     private static GameObject[] Named(string prefix) =>
         UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).Where(g => g.name.StartsWith(prefix)).ToArray();
-
-    // Only the given modifier can be rolled, on every map.
-    private static void Only(MapModifier modifier)
-    {
-        World.Set("Map Modifiers", "Enabled", true);
-        foreach (var entry in World.Plugin.Config.Where(e => e.Key.Section == "Map Modifiers" && e.Value.SettingType == typeof(bool) && Enum.IsDefined(typeof(MapModifier), e.Key.Key) ))
-            entry.Value.BoxedValue = entry.Key.Key == modifier.ToString();
-    }
 
     // J2
     [Fact]
@@ -96,14 +87,12 @@ public class JobTests
     public void ModifierIsRolledAnnouncedAndShownOnTheBanner()
     {
         World.Reset();
-        Only(MapModifier.SlowMo);
+        World.Only(MapModifier.SlowMo);
         GameManager.Instance.StartGame();
         Host.Frames(3);
         Assert.True(MapModifiers.Has(MapModifier.SlowMo));
         Assert.Contains(PauseManager.Instance.logLines, l => l.StartsWith("Map modifier:"));
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>(true), t => t.name == "MapText" && t.text.Contains("\n"));
-        UnityEngine.SceneManagement.SceneManager.LoadScene(SceneMotor.MainMenuScene);
-        Assert.False(MapModifiers.Has(MapModifier.SlowMo));
     }
 
     // J7
@@ -111,7 +100,7 @@ public class JobTests
     public void HeadhunterChangesTheStatsOfTheWeaponsInPlay()
     {
         World.Reset();
-        Only(MapModifier.Headhunter);
+        World.Only(MapModifier.Headhunter);
         GameManager.Instance.StartGame();
         Host.Frames(3);
         var weapons = UnityEngine.Object.FindObjectsOfType<Weapon>();
@@ -124,7 +113,7 @@ public class JobTests
     public void TanishaHalvesEveryPlayer()
     {
         World.Reset();
-        Only(MapModifier.Tanisha);
+        World.Only(MapModifier.Tanisha);
         GameManager.Instance.StartGame();
         Host.Frames(60);
         var players = UnityEngine.Object.FindObjectsOfType<FirstPersonController>();

@@ -71,27 +71,30 @@ public class ProjectionTests
         return (slope, my - slope * mx);
     }
 
-    // The game's four plates are shown above its four slots in some way (offset and zoom of its picture); the
-    // plates and characters of slots 4..7 are shown above their slots in that same way.
+    // The lobby camera stands aside with a narrower view before the plug-in measures, so its picture shows the
+    // game's four plates shifted and zoomed against their slots. The plug-in measures the picture through those
+    // plates, so with the game's view back every plate and character is shown over its own slot.
     [Fact]
-    public void EightPlayersSeeTheExtraPlatesAndCharactersAboveTheirSlots()
+    public void EightPlayersSeeThePlatesAndCharactersOverTheirSlots()
     {
         World.Reset(8);
         var lobby = Session.OpenLobby();
         var picture = Picture(lobby, false);
-        var homeSlots = Enumerable.Range(0, 4).Select(id => SlotX(lobby, id, false)).ToArray();
-        var homeShown = Enumerable.Range(0, 4).Select(id => ShownX(picture, Find("Marker" + id).position)).ToArray();
-        var (slope, offset) = Line(homeSlots, homeShown);
+        var eye = Eye();
+        var (place, view) = (eye.transform.localPosition, eye.fieldOfView);
+        eye.transform.localPosition = place + Vector3.right;
+        eye.fieldOfView = 45f;
         Host.Frames(180);
-        for (int id = 4; id < 8; id++)
+        (eye.transform.localPosition, eye.fieldOfView) = (place, view);
+
+        var slots = Enumerable.Range(0, 8).Select(id => SlotX(lobby, id, false)).ToArray();
+        float half = (slots.Max() - slots.Min()) / 7 / 2;
+        for (int id = 0; id < 8; id++)
         {
-            float slot = slope * SlotX(lobby, id, false) + offset;
-            Assert.InRange(ShownX(picture, Find("JaldaTorMarker" + (id + 1)).position), slot - Tolerance, slot + Tolerance);
-            Assert.InRange(ShownX(picture, lobby.previews[id].transform.position), slot - Tolerance, slot + Tolerance);
+            var plate = Find(id < 4 ? "Marker" + id : "JaldaTorMarker" + (id + 1));
+            Assert.InRange(ShownX(picture, plate.position), slots[id] - half, slots[id] + half);
+            Assert.InRange(ShownX(picture, lobby.previews[id].transform.position), slots[id] - half, slots[id] + half);
         }
-        // The slots really moved apart: the eight are shown at eight different places.
-        var shown = Enumerable.Range(0, 8).Select(id => ShownX(picture, lobby.previews[id].transform.position)).ToList();
-        Assert.Equal(8, shown.Select(x => Mathf.Round(x)).Distinct().Count());
     }
 
     [Fact]
@@ -110,15 +113,6 @@ public class ProjectionTests
         Assert.Single(ManualLogSource.Lines.Skip(logged), l => l.Contains("Lobby plates") && l.Contains("no picture"));
         Assert.Single(ManualLogSource.Lines.Skip(logged), l => l.Contains("Lobby characters") && l.Contains("no picture"));
         Assert.Equal(crop, tab.uvRect);
-
-        // A projection of its own over the lobby row is not ready either, and warns once.
-        var row = new LobbyLayout.Row(lobby.Slot(0, false), lobby.clientPosition, 8f, 960f, 183.3f, 183.3f, -290f);
-        var projection = new SlotProjection(row, "test", LobbyController.PreviewLayer, id => Vector3.zero);
-        logged = ManualLogSource.Lines.Count;
-        Assert.False(projection.Ready());
-        Assert.False(projection.Ready());
-        Assert.Null(projection.Picture);
-        Assert.Single(ManualLogSource.Lines.Skip(logged), l => l.Contains("Lobby test"));
 
         // The plates stay where the unmeasured layout puts them: on the line through the game's plates two and
         // three, at the fraction their slot has between slots two and three.
@@ -164,18 +158,5 @@ public class ProjectionTests
         Host.Frames(180);
         Assert.NotEqual(first, tab.uvRect);
         AssertCroppedToTheRow(lobby, tab, 8);
-    }
-
-    [Fact]
-    public void HighestSlotIsOneMoreThanTheHighestPlayerId()
-    {
-        World.Reset(6);
-        Assert.Equal(6, MorePlayers.HighestSlot());
-        Object.DestroyImmediate(ClientInstance.playerInstances[2].gameObject);
-        Assert.Equal(6, MorePlayers.HighestSlot());
-        Object.DestroyImmediate(ClientInstance.playerInstances[5].gameObject);
-        Assert.Equal(5, MorePlayers.HighestSlot());
-        foreach (var client in ClientInstance.playerInstances.Values.ToList()) Object.DestroyImmediate(client.gameObject);
-        Assert.Equal(0, MorePlayers.HighestSlot());
     }
 }

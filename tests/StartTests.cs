@@ -1,3 +1,4 @@
+// Loading the plug-in: its config file, its patches and the load line in the log.
 using System.Linq;
 using BepInEx.Logging;
 using HarmonyLib;

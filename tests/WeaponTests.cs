@@ -1,3 +1,5 @@
+// Random weapons: what the map's spawners get by mode, pick order, theme and excluded set (a host without the DLC
+// keeps the game's own), the non-lethal and combo rules, and the weapon list written to a file.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -6,6 +6,7 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using JaldaTor.Example;
+using JaldaTor.Modifiers;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -51,4 +52,12 @@ internal static class World
         (ConfigEntry<T>)Plugin.Config.First(e => e.Key.Section == section && e.Key.Key == key).Value;
 
     public static void Set<T>(string section, string key, T value) => Entry<T>(section, key).Value = value;
+
+    // Only the given modifier can be rolled, on every map.
+    public static void Only(MapModifier modifier)
+    {
+        Set("Map Modifiers", "Enabled", true);
+        foreach (var entry in Plugin.Config.Where(e => e.Key.Section == "Map Modifiers" && e.Value.SettingType == typeof(bool) && System.Enum.IsDefined(typeof(MapModifier), e.Key.Key)))
+            entry.Value.BoxedValue = entry.Key.Key == modifier.ToString();
+    }
 }
