@@ -50,7 +50,7 @@ public class EffectTests
 
         // A map with Slow Mo, then one with Kickback and Juggernaut drawn in that order (the seed decides it):
         // Juggernaut comes with the second take.
-        Only(MapModifier.SlowMo);
+        World.Only(MapModifier.SlowMo);
         SceneMotor.Instance.ServerRestartGameScene();
         World.Set("Map Modifiers", "Juggernaut", true);
         World.Set("Map Modifiers", "Kickback", true);

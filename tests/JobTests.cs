@@ -29,6 +29,11 @@ public class JobTests
         Assert.True(World.Entry<bool>("Win Rules", "MatchWinByTwo").Value);
         var mode = Host.GuiControls.ToList().FindIndex(c => c.Kind == "SelectionGrid" && c.Options.Contains("Vanilla"));
         Assert.True(mode >= 0);
+        // The weapon foldout counts the weapons allowed; names of weapons the game lacks don't count.
+        SpawnerManager.PopulateAllWeapons();
+        World.Set("Weapons", "SameWeaponExcluded", "Katana, Bogus, OldDlcGun");
+        Host.Frames(2);
+        Assert.Contains(Host.GuiControls, c => c.Text == " Choose which weapons are allowed (9 of 10 allowed)");
         Host.Press(KeyCode.F4);
         Host.Frames(2);
         Assert.Empty(Host.GuiControls);
