@@ -61,9 +61,7 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Write("Error", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogMessage(object data) => Write("Message", data);
         public void LogInfo(object data) => Write("Info", data);
-        public void LogDebug(object data) => Write("Debug", data);
 
         private void Write(string level, object data)
         {
@@ -109,8 +107,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-        protected AcceptableValueBase(Type valueType) => ValueType = valueType;
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -119,13 +115,6 @@ namespace BepInEx.Configuration
     {
         public T MinValue { get; }
         public T MaxValue { get; }
-
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
-        {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue is larger than maxValue");
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
 
         public override object Clamp(object value)
         {

@@ -18,7 +18,6 @@ namespace FishNet
         public static NetworkManager NetworkManager =>
             NetworkManager.Current != null ? NetworkManager.Current : UnityEngine.Object.FindObjectOfType<NetworkManager>();
         public static ServerManager ServerManager => NetworkManager != null ? NetworkManager.ServerManager : null;
-        public static ClientManager ClientManager => NetworkManager != null ? NetworkManager.ClientManager : null;
         public static bool IsServer => NetworkManager != null && NetworkManager.IsServer;
         public static bool IsClient => NetworkManager != null && NetworkManager.IsClient;
     }
@@ -65,11 +64,6 @@ namespace FishNet.Managing.Client
         {
             if (!_handlers.TryGetValue(typeof(T), out var list)) _handlers[typeof(T)] = list = new List<Delegate>();
             list.Add(handler);
-        }
-
-        public void UnregisterBroadcast<T>(Action<T> handler) where T : struct, IBroadcast
-        {
-            if (_handlers.TryGetValue(typeof(T), out var list)) list.Remove(handler);
         }
 
         internal void Receive<T>(T message)
@@ -152,8 +146,6 @@ namespace FishNet.Object
             }
         }
 
-        public bool IsServer => InstanceFinder.IsServer;
-        public bool IsClient => InstanceFinder.IsClient;
         public bool IsSpawned => NetworkObject is { } nob && nob != null && nob.IsSpawned;
 
         public virtual void OnStartServer() { }

@@ -294,9 +294,6 @@ public class ChatBroadcast : MonoBehaviour
     }
 
     private static void Show(Message message) => Console.WriteLine("[Chat] " + message.username + ": " + message.message);
-
-    public void Send(string username, string text) =>
-        InstanceFinder.ServerManager?.Broadcast(new Message { username = username, message = text });
 }
 
 // The in-game tab screen: the map's name and the points of players 1 to 4.

@@ -2,6 +2,7 @@
 // points and the player manager): plain working replacement written from the plug-in's needs, not the game's code.
 // A ClientInstance (kept across scene loads) stands for a connected player; its PlayerSpawner makes the player's
 // body in the map at the start of each take, from `playerPrefab` or, without one, a default body built here.
+// RigBuilder (UnityEngine.Animations.Rigging) stands in for the animation rig builder the hands rebuild on a pickup.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -256,7 +257,6 @@ public class PlayerHealth : NetworkBehaviour
 
     public float sync___get_value_health() => health;
     public void sync___set_value_health(float value, bool asServer) => health = value;
-    public Transform sync___get_value_killer() => killer;
 
     [MethodImpl(NoInlining)]
     public void sync___set_value_killer(Transform value, bool asServer) => killer = value;

@@ -108,8 +108,6 @@ public class ItemDispenser : NetworkBehaviour
 {
     public Transform spawnPoint;
 
-    public void Dispense() => RpcLogic___SpawnWeapon_1934289915(SpawnerManager.Instance.GetRandomSpawnableWeapon());
-
     [MethodImpl(NoInlining)]
     public void RpcLogic___SpawnWeapon_1934289915(GameObject item)
     {
@@ -155,11 +153,6 @@ public class Weapon : NetworkBehaviour
         var spread = Random.Range(minSpread, maxSpread);
         Shoot(aim.position, aim.forward + aim.right * Random.Range(-spread, spread) + aim.up * Random.Range(-spread, spread));
         return true;
-    }
-
-    public void Reload()
-    {
-        if (reloadWeapon) currentAmmo = ammoCharge;
     }
 
     protected virtual void Shoot(Vector3 from, Vector3 direction)

@@ -1,5 +1,5 @@
 // Stand-in for Unity's object model and frame loop (Object, GameObject, Component, Behaviour, MonoBehaviour,
-// Transform, RectTransform, coroutines, Time, Input, Screen, Cursor, Random, Resources, scenes): plain working
+// Transform, RectTransform, coroutines, Time, Input, Screen, Cursor, Random, Resources, scenes, UnityEvent): plain working
 // replacement written from the plug-in's calls, not Unity's code. `Host` is this stand-in's own door for the
 // program that plays the engine's part (the example, the tests): it runs frames and queues key presses.
 using System;
@@ -35,7 +35,6 @@ namespace UnityEngine
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => o is Object other ? this == other : o == null && destroyed;
         public override int GetHashCode() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -50,14 +49,10 @@ namespace UnityEngine
             go.transform.root.gameObject.sceneHandle = SceneManager.DontDestroyOnLoadHandle;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Cloner.Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Cloner.Clone(original, null, true, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Cloner.Clone(original, parent, true, (position, rotation));
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
@@ -80,7 +75,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -109,11 +103,9 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -134,7 +126,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -159,10 +150,8 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -197,8 +186,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
@@ -227,13 +214,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var c in coroutines) c.done = true;
@@ -258,7 +238,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -291,9 +270,7 @@ namespace UnityEngine
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -301,10 +278,6 @@ namespace UnityEngine
             this.position = position;
             this.rotation = rotation;
         }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => _localRotation = _localRotation * Quaternion.Euler(eulers);
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -348,8 +321,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;
@@ -358,7 +329,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
     }
 
     // A transform in a canvas: the anchors and pivot place it in its parent's rect; localPosition follows from them.
@@ -416,15 +386,6 @@ namespace UnityEngine
                 anchoredPosition += Vector2.Scale(d, pivot);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            var parentSize = ParentRect.size;
-            if (axis == Axis.Horizontal) sizeDelta.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else sizeDelta.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 
     public static class Time
@@ -434,7 +395,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -442,7 +402,6 @@ namespace UnityEngine
     {
         public static bool GetKeyDown(KeyCode key) => Host.down.Contains(key);
         public static bool GetKey(KeyCode key) => Host.held.Contains(key) || Host.down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Host.up.Contains(key);
     }
 
     public static class Screen
@@ -466,30 +425,12 @@ namespace UnityEngine
         public static float value => (float)_random.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_random.NextDouble() * (maxInclusive - minInclusive);
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
     }
 
     public static class Resources
     {
         // Every live object of the type, inactive ones (such as prefabs the host keeps) included.
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Host.AllComponents(true).OfType<T>().ToArray();
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Unity error] " + message);
     }
 
     // The engine's side, driven by the host program: frames, key presses, the life cycle of objects.
@@ -791,12 +732,6 @@ namespace UnityEngine.SceneManagement
         public int handle => _handle;
         public string name => SceneManager.NameOf(handle);
         public bool IsValid() => handle != 0;
-        public bool isLoaded => handle == SceneManager.GetActiveScene().handle || handle == SceneManager.DontDestroyOnLoadHandle;
-        public GameObject[] GetRootGameObjects()
-        {
-            var h = handle;
-            return Host.gameObjects.Where(g => g.transform.parent == null && g.sceneHandle == h).ToArray();
-        }
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
@@ -840,21 +775,17 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         protected readonly List<Delegate> listeners = new List<Delegate>();
-        public void RemoveAllListeners() => listeners.Clear();
-        public int listenerCount => listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() { foreach (UnityAction a in listeners.ToList()) a(); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg) { foreach (UnityAction<T0> a in listeners.ToList()) a(arg); }
     }
 }

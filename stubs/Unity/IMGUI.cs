@@ -45,8 +45,7 @@ namespace UnityEngine
 
     public sealed class GUISkin
     {
-        public GUIStyle label = new GUIStyle { name = "label" }, button = new GUIStyle { name = "button" },
-            toggle = new GUIStyle { name = "toggle" }, window = new GUIStyle { name = "window" };
+        public GUIStyle label = new GUIStyle { name = "label" }, button = new GUIStyle { name = "button" };
     }
 
     public sealed class GUILayoutOption { }
@@ -129,10 +128,6 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
         public static void Space(float pixels) { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
     }
 
 }

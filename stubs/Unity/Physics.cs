@@ -10,13 +10,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public struct LayerMask
-    {
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
-    }
-
     public struct RaycastHit
     {
         public Vector3 point, normal;
@@ -31,25 +24,11 @@ namespace UnityEngine
         public Collider collider;
         public Vector3 point, normal, moveDirection;
         public float moveLength;
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public abstract class Collider : Component
     {
         public bool enabled = true, isTrigger;
-
-        public Bounds bounds
-        {
-            get
-            {
-                Box(out var c, out var r, out var h);
-                var b = new Bounds(c, Vector3.zero);
-                for (var i = 0; i < 8; i++)
-                    b.Encapsulate(c + r * new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z));
-                return b;
-            }
-        }
 
         // The collider as an oriented box: world centre, rotation and half extents.
         internal abstract void Box(out Vector3 center, out Quaternion rotation, out Vector3 half);
@@ -110,7 +89,7 @@ namespace UnityEngine
     // Moves its object with collisions: against the walls ahead, onto the ground below, under the ceiling above.
     public class CharacterController : Collider
     {
-        public float height = 2f, radius = 0.5f, stepOffset = 0.3f, skinWidth = 0.08f;
+        public float height = 2f, radius = 0.5f, skinWidth = 0.08f;
         public Vector3 center, velocity;
         public bool isGrounded { get; private set; }
 
@@ -186,7 +165,7 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5, AllLayers = -1, IgnoreRaycastLayer = 4;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
 
         private static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction triggers) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
@@ -210,21 +189,9 @@ namespace UnityEngine
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            All(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Colliders(layerMask, queryTriggerInteraction).Where(c => c.Distance(position) <= radius).ToArray();
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
 
         // The capsule as spheres along its axis, no further apart than half the radius.
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,

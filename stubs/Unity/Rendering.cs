@@ -8,12 +8,9 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
+        public float fieldOfView = 60f;
         public int cullingMask = -1;
         public RenderTexture targetTexture;
-
-        // The first enabled camera tagged MainCamera.
-        public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
@@ -34,30 +31,12 @@ namespace UnityEngine
             var local = new Vector3((position.x - 0.5f) * 2f * position.z * tan * aspect, (position.y - 0.5f) * 2f * position.z * tan, position.z);
             return transform.position + transform.rotation * local;
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            var v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) =>
-            ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
     }
 
     public class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
-    }
-
-    public class Texture2D : Texture
-    {
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-        }
     }
 
     public class RenderTexture : Texture
@@ -121,7 +100,6 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => _colors[property] = value;
         public Color GetColor(string property) => _colors.TryGetValue(property, out var c) ? c : Color.white;
         public void SetInt(string property, int value) => _ints[property] = value;
-        public int GetInt(string property) => _ints.TryGetValue(property, out var v) ? v : 0;
     }
 
     public sealed class Mesh : Object
@@ -132,7 +110,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -143,26 +120,6 @@ namespace UnityEngine
         // Both return a copy of the array: edits count once it is assigned back.
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
-        public Material sharedMaterial
-        {
-            get => _materials.Length > 0 ? _materials[0] : null;
-            set => _materials = new[] { value };
-        }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-
-        // The mesh's bounds placed in the world (an empty box at the object's position without a mesh).
-        public Bounds bounds
-        {
-            get
-            {
-                var local = GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.zero);
-                var b = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (var i = 0; i < 8; i++)
-                    b.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents,
-                        new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f, (i & 4) == 0 ? -1f : 1f))));
-                return b;
-            }
-        }
     }
 
     public class MeshRenderer : Renderer { }
@@ -170,20 +127,15 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Transform[] bones = new Transform[0];
-        public Transform rootBone;
-        public Mesh sharedMesh;
     }
 
     public sealed class AudioClip : Object { }
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip;
-        public float volume = 1f;
         // The clips played, oldest first.
         public readonly List<AudioClip> playedClips = new List<AudioClip>();
 
         public void PlayOneShot(AudioClip clip) => playedClips.Add(clip);
-        public void Play() => playedClips.Add(clip);
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's uGUI (UnityEngine.UI) and TextMeshPro (TMPro): plain replacement written from the plug-in's
 // calls, not Unity's or TextMeshPro's code. Widgets hold their state and raise their events; layout components are
-// data, nothing is laid out or drawn. A host clicks a button with onClick.Invoke() and edits a toggle or dropdown by
-// setting isOn / value, as the player's input would.
+// data, nothing is laid out or drawn. A host clicks a button with onClick.Invoke(); setting a toggle's isOn raises
+// its onValueChanged when the value changes, setting a dropdown's value (clamped to its options) raises it each time.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Events;
@@ -22,20 +22,15 @@ namespace UnityEngine
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-
     public sealed class Sprite : Object { }
 
     public sealed class Canvas : Behaviour
     {
         public int sortingOrder;
         public bool overrideSorting;
-        public RenderMode renderMode;
 
         // The outermost canvas above this one, itself when there is none.
         public Canvas rootCanvas => GetComponentsInParent<Canvas>(true).LastOrDefault() ?? this;
-        public bool isRootCanvas => rootCanvas == this;
     }
 }
 
@@ -45,22 +40,16 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
-        public Material material;
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>(true);
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable = true;
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public Sprite sprite;
         public Type type;
-        public bool preserveAspect;
     }
 
     public class RawImage : MaskableGraphic
@@ -78,7 +67,6 @@ namespace UnityEngine.UI
     public class Selectable : MonoBehaviour
     {
         public bool interactable = true;
-        public Graphic targetGraphic;
     }
 
     public class Button : Selectable
@@ -91,7 +79,6 @@ namespace UnityEngine.UI
     {
         public class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
         private bool m_IsOn;
 
         public bool isOn
@@ -112,10 +99,9 @@ namespace UnityEngine.UI
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         public RectTransform content, viewport;
-        public bool horizontal = true, vertical = true;
+        public bool horizontal = true;
         public MovementType movementType = MovementType.Elastic;
         public float scrollSensitivity = 1f;
-        public float verticalNormalizedPosition = 1f;
     }
 
     public class RectMask2D : MonoBehaviour { }
@@ -125,7 +111,6 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : MonoBehaviour
     {
         public RectOffset padding = new RectOffset();
-        public TextAnchor childAlignment;
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -134,7 +119,6 @@ namespace UnityEngine.UI
         public bool childControlWidth = true, childControlHeight = true, childForceExpandWidth = true, childForceExpandHeight = true;
     }
 
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class GridLayoutGroup : LayoutGroup
@@ -147,14 +131,13 @@ namespace UnityEngine.UI
 
     public class LayoutElement : MonoBehaviour
     {
-        public bool ignoreLayout;
-        public float minWidth = -1f, minHeight = -1f, preferredWidth = -1f, preferredHeight = -1f, flexibleWidth = -1f, flexibleHeight = -1f;
+        public float minHeight = -1f, preferredHeight = -1f;
     }
 
     public class ContentSizeFitter : MonoBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
+        public FitMode verticalFit;
     }
 }
 
@@ -170,8 +153,6 @@ namespace TMPro
 
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32 }
-
     public class TMP_FontAsset : Object { }
 
     public abstract class TMP_Text : MaskableGraphic
@@ -179,10 +160,9 @@ namespace TMPro
         public string text = "";
         public TMP_FontAsset font;
         public float fontSize = 36f, fontSizeMin = 18f, fontSizeMax = 72f;
-        public bool enableAutoSizing, enableWordWrapping = true, richText = true;
+        public bool enableAutoSizing, enableWordWrapping = true;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
         public TextOverflowModes overflowMode;
-        public FontStyles fontStyle;
         public Vector4 margin;
     }
 
@@ -193,7 +173,6 @@ namespace TMPro
         public class OptionData
         {
             public string text;
-            public OptionData() { }
             public OptionData(string text) => this.text = text;
         }
 
