@@ -1,7 +1,7 @@
 // Stand-in for Unity's object model and frame loop (Object, GameObject, Component, Behaviour, MonoBehaviour,
-// Transform, RectTransform, coroutines, Time, Input, Screen, Cursor, Random, Resources, scenes): plain working
-// replacement written from the plug-in's calls, not Unity's code. `Host` is this stand-in's own door for the
-// program that plays the engine's part (the example, the tests): it runs frames, queues key presses and makes
+// Transform, RectTransform, coroutines, Time, Input, Screen, Cursor, Random, Resources, scenes, UnityEvent): plain
+// working replacement written from the plug-in's calls, not Unity's code. `Host` is this stand-in's own door for
+// the program that plays the engine's part (the example, the tests): it runs frames, queues key presses and makes
 // prefab assets.
 using System;
 using System.Collections;
@@ -36,7 +36,6 @@ namespace UnityEngine
             return aNull || bNull ? aNull && bNull : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => o is Object other ? this == other : o == null && destroyed;
         public override int GetHashCode() => id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -51,14 +50,10 @@ namespace UnityEngine
             go.transform.root.gameObject.sceneHandle = SceneManager.DontDestroyOnLoadHandle;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, false, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             Cloner.Clone(original, parent, worldPositionStays, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             Cloner.Clone(original, null, true, (position, rotation));
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            Cloner.Clone(original, parent, true, (position, rotation));
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
@@ -81,7 +76,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
         public GameObject(string name, params Type[] components)
@@ -110,12 +104,10 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
         // A prefab asset (in no scene) is never active in a hierarchy.
         public bool activeInHierarchy => _activeSelf && (transform.parent == null ? sceneHandle != 0 : transform.parent.gameObject.activeInHierarchy);
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -136,7 +128,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -161,10 +152,8 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
-        public string tag { get => go.tag; set => go.tag = value; }
         public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
@@ -199,8 +188,6 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public sealed class Coroutine : YieldInstruction
     {
         internal readonly MonoBehaviour owner;
@@ -229,13 +216,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (var c in coroutines) c.done = true;
@@ -260,7 +240,6 @@ namespace UnityEngine
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -293,9 +272,7 @@ namespace UnityEngine
             return new Vector3(Div(v.x, _localScale.x), Div(v.y, _localScale.y), Div(v.z, _localScale.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -303,10 +280,6 @@ namespace UnityEngine
             this.position = position;
             this.rotation = rotation;
         }
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => _localRotation = _localRotation * Quaternion.Euler(eulers);
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -350,8 +323,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent._children.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             if (_parent == null) return;
@@ -360,7 +331,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
     }
 
     // A transform in a canvas: the anchors and pivot place it in its parent's rect; localPosition follows from them.
@@ -418,15 +388,6 @@ namespace UnityEngine
                 anchoredPosition += Vector2.Scale(d, pivot);
             }
         }
-
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            var parentSize = ParentRect.size;
-            if (axis == Axis.Horizontal) sizeDelta.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else sizeDelta.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 
     public static class Time
@@ -436,7 +397,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -444,7 +404,6 @@ namespace UnityEngine
     {
         public static bool GetKeyDown(KeyCode key) => Host.down.Contains(key);
         public static bool GetKey(KeyCode key) => Host.held.Contains(key) || Host.down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Host.up.Contains(key);
     }
 
     public static class Screen
@@ -468,17 +427,6 @@ namespace UnityEngine
         public static float value => (float)_random.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : _random.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)_random.NextDouble() * (maxInclusive - minInclusive);
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
     }
 
     public static class Resources
@@ -488,19 +436,12 @@ namespace UnityEngine
             Host.gameObjects.SelectMany(g => g.components).Where(c => !c.destroyed).OfType<T>().ToArray();
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Unity error] " + message);
-    }
-
     // The engine's side, driven by the host program: frames, key presses, the life cycle of objects.
     public static class Host
     {
         internal static readonly List<GameObject> gameObjects = new List<GameObject>();
-        internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>(), released = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> down = new HashSet<KeyCode>(), held = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
         private static readonly List<(Object target, float at)> doomed = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -521,7 +462,7 @@ namespace UnityEngine
         public static void Hold(KeyCode key, bool isHeld)
         {
             if (isHeld) held.Add(key);
-            else if (held.Remove(key)) released.Add(key);
+            else held.Remove(key);
         }
 
         // One frame: Start for new behaviours, Update, coroutines, LateUpdate, OnGUI, then the destroyed objects go.
@@ -535,9 +476,6 @@ namespace UnityEngine
             down.Clear();
             down.UnionWith(pressed);
             pressed.Clear();
-            up.Clear();
-            up.UnionWith(released);
-            released.Clear();
 
             var behaviours = Live().ToList();
             foreach (var b in behaviours)
@@ -805,12 +743,6 @@ namespace UnityEngine.SceneManagement
         public int handle => _handle;
         public string name => SceneManager.NameOf(handle);
         public bool IsValid() => handle != 0;
-        public bool isLoaded => handle == SceneManager.GetActiveScene().handle || handle == SceneManager.DontDestroyOnLoadHandle;
-        public GameObject[] GetRootGameObjects()
-        {
-            var h = handle;
-            return Host.gameObjects.Where(g => g.transform.parent == null && g.sceneHandle == h).ToArray();
-        }
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public bool Equals(Scene o) => handle == o.handle;
@@ -854,21 +786,17 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         protected readonly List<Delegate> listeners = new List<Delegate>();
-        public void RemoveAllListeners() => listeners.Clear();
-        public int listenerCount => listeners.Count;
     }
 
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void Invoke() { foreach (UnityAction a in listeners.ToList()) a(); }
     }
 
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public void Invoke(T0 arg) { foreach (UnityAction<T0> a in listeners.ToList()) a(arg); }
     }
 }
