@@ -1,9 +1,8 @@
 // Stand-in for the game's player classes (client instances, player bodies: movement, health, hands, setup; spawn
 // points and the player manager): plain working replacement written from the plug-in's needs, not the game's code.
 // A ClientInstance (kept across scene loads) stands for a connected player; its PlayerSpawner makes the player's
-// body in the map at the start of each take (a new one for each life), from `playerPrefab` or, without one, a
-// default body built here. RigBuilder (UnityEngine.Animations.Rigging) stands in for the animation rig builder the
-// hands rebuild on a pickup.
+// body in the map at the start of each take (a new one for each life), built here. RigBuilder
+// (UnityEngine.Animations.Rigging) stands in for the animation rig builder the hands rebuild on a pickup.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -50,13 +49,12 @@ public class ClientInstance : NetworkBehaviour
 public class PlayerSpawner : NetworkBehaviour
 {
     public FirstPersonController player;
-    public GameObject playerPrefab;
 
     // Makes a new body at the given place for each life, as the game does; the body of the last life is despawned.
     public void SpawnPlayer(Vector3 position, Quaternion rotation)
     {
         if (player != null) player.Despawn();
-        var body = playerPrefab != null ? Instantiate(playerPrefab, position, rotation) : NewBody(position, rotation);
+        var body = NewBody(position, rotation);
         player = body.GetComponent<FirstPersonController>();
         player.IsOwner = IsOwner;
         var values = body.GetComponent<PlayerValues>();
