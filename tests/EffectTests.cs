@@ -243,9 +243,9 @@ public class EffectTests
     {
         Start(MapModifier.HappyEnding);
         var template = Resources.FindObjectsOfTypeAll<PhysicsGrenade>().Single(g => !g.gameObject.scene.IsValid());
+        var at = new Vector3(20f, 0.1f, 20f);
         for (var take = 0; take < 2; take++)
         {
-            var at = new Vector3(20f, 0.1f, 20f);
             Move(Body(2), at);
             Move(Body(3), at + Vector3.right);
             Health(2).TakeDamage(500f, Body(0).transform);
