@@ -97,6 +97,28 @@ public class ProjectionTests
         }
     }
 
+    // The game's plate and character two stand off the line, so only the measured placement puts them right; turning
+    // Preview off and on again measures again and puts every plate and character back where the first one did.
+    [Fact]
+    public void PreviewOffAndOnAgainMeasuresThePlacementAgain()
+    {
+        World.Reset(4);
+        var lobby = Session.OpenLobby();
+        Find("Marker2").position += Vector3.right * 0.2f;
+        lobby.previews[2].transform.position += Vector3.right * 0.2f;
+        Vector3[] Placed() => Enumerable.Range(0, 8).Select(id => Find(id < 4 ? "Marker" + id : "JaldaTorMarker" + (id + 1)).position)
+            .Concat(lobby.previews.Select(p => p.transform.position)).ToArray();
+        World.Set("Players", "Preview", true);
+        Host.Frames(120);
+        var first = Placed();
+        World.Set("Players", "Preview", false);
+        Host.Frames(5);
+        World.Set("Players", "Preview", true);
+        Host.Frames(120);
+        var again = Placed();
+        for (int i = 0; i < first.Length; i++) Assert.Equal(first[i].x, again[i].x, 3);
+    }
+
     [Fact]
     public void WithoutACameraOnTheLayerTheProjectionWarnsOnceAndThePlacementStays()
     {
@@ -153,8 +175,9 @@ public class ProjectionTests
         Assert.NotEqual(game, first);
         AssertCroppedToTheRow(lobby, tab, 6);
 
-        AddPlayer(6);
-        AddPlayer(7);
+        // Players beyond the eighth still leave the tab row at eight slots.
+        SteamLobby.Instance.maxPlayers = 10;
+        for (int id = 6; id < 10; id++) AddPlayer(id);
         Host.Frames(180);
         Assert.NotEqual(first, tab.uvRect);
         AssertCroppedToTheRow(lobby, tab, 8);

@@ -241,8 +241,11 @@ public class WeaponTests
             }
             Assert.InRange(taserRounds, 1, 29);
 
-            // Mixed: a round opens lethal; a non-lethal pick is followed by a lethal one.
+            // Mixed: a round opens lethal; a non-lethal pick is followed by a lethal one, also when Slow-Mo favours
+            // a throwable Taser.
             World.Set(W, "Mode", RandomMode.MixedWeapons);
+            Prefab("Taser").AddComponent<DualLauncher>();
+            World.Only(JaldaTor.Modifiers.MapModifier.SlowMo);
             var tasers = 0;
             for (var round = 0; round < 10; round++)
             {

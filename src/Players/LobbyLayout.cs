@@ -147,9 +147,9 @@ namespace JaldaTor.Players
             // The lobby row is spread evenly only above four players. At four or fewer the game's
             // own positions are restored.
             _lobbyRow.Arrange(count, count > 4);
-            // The tab row counts only the slots in use, never fewer than four, and follows the
-            // lobby row's choice of even spread.
-            _tabRow.Arrange(Mathf.Max(4, highest), _lobbyRow.Even);
+            // The tab row counts only the slots in use, never fewer than four nor more than eight,
+            // and follows the lobby row's choice of even spread.
+            _tabRow.Arrange(Mathf.Clamp(highest, 4, 8), _lobbyRow.Even);
             // Markers and characters read the lobby row's count, scale and Along. They come after
             // the rows, and the tab picture uses the characters' projection after them.
             _markers?.Arrange();
@@ -655,6 +655,7 @@ namespace JaldaTor.Players
                 if (!_placed.Equals(Layout.Current(_row)))
                 {
                     _placed = Layout.Current(_row);
+                    _measured = default;
                     foreach (Marker marker in _all)
                     {
                         marker.Object.localPosition = marker.HomePosition;
@@ -791,6 +792,7 @@ namespace JaldaTor.Players
                 if (!_placed.Equals(Layout.Current(_row)))
                 {
                     _placed = Layout.Current(_row);
+                    _measured = default;
                     for (int id = 0; id < _row.Count; id++)
                     {
                         // At four or fewer each model keeps its home. Above four, a place is

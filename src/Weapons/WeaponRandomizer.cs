@@ -224,9 +224,10 @@ internal static class WeaponRandomizer
         {
             // _lethalNext starts true, so the first mixed pick of a round is never from NonLethal;
             // after a NonLethal pick the next must be outside it, and otherwise either kind may
-            // come. If that filter leaves nothing, the pick is retried on the whole pool without
-            // it.
+            // come. If that filter leaves nothing, the pick is retried on the whole pool, and then
+            // on the whole pool without it.
             var name = Picker.Pick(BiasedPool(), _order.Value, WeaponSets.NonLethal, !_lethalNext)
+                       ?? Picker.Pick(_pool, _order.Value, WeaponSets.NonLethal, !_lethalNext)
                        ?? Picker.Pick(_pool, _order.Value);
             _lethalNext = name != null && WeaponSets.NonLethal.Contains(name);
             weapon = Prefab(name);
