@@ -63,6 +63,34 @@ public class EffectTests
         Assert.All(Enumerable.Range(0, 6), id => Assert.Equal(200f, Health(id).health));
     }
 
+    // Magazines hold three rounds, also that of a weapon taken and dropped when a second modifier comes on the next take.
+    [Fact]
+    public void BestThingsComeInThreeKeepsMagazinesAtThree()
+    {
+        World.Reset();
+        World.Only(MapModifier.BestThingsComeInThree);
+        World.Set("Map Modifiers", "Kickback", true);
+        World.Set("Map Modifiers", "SlowMo", true);
+        World.Set("Map Modifiers", "MultiplePerMap", true);
+        for (var seed = 0; !MapModifiers.Has(MapModifier.BestThingsComeInThree); seed++)
+        {
+            UnityEngine.Random.InitState(seed);
+            GameManager.Instance.StartGame();
+        }
+        var prefab = Host.Asset("Rifle");
+        prefab.AddComponent<BoxCollider>();
+        prefab.AddComponent<ItemBehaviour>();
+        var rifle = prefab.AddComponent<Weapon>();
+        (rifle.reloadWeapon, rifle.ammoCharge) = (true, 8);
+        var copy = SpawnerManager.SpawnCopy(prefab, Body(0).transform.position, Quaternion.identity).GetComponent<Weapon>();
+        Assert.Equal(3, copy.ammoCharge);
+        Assert.True(Hands(0).PickUp(copy.gameObject));
+        Hands(0).RightHandDrop();
+        GameManager.Instance.EndTake(0);
+        Assert.True(MapModifiers.Has(MapModifier.Kickback) || MapModifiers.Has(MapModifier.SlowMo));
+        Assert.Equal(3, copy.ammoCharge);
+    }
+
     // The killer is topped back up to full, once per victim.
     [Fact]
     public void LifestealRefillsTheKillerOncePerVictim()

@@ -182,13 +182,15 @@ public class JobTests
         Assert.Equal(scales, Enumerable.Range(0, 4).Select(id => Named("Marker" + id).Single().transform.localScale));
     }
 
-    // J11: the points HUD and the tab scores show teams 5 and 6; the victory leaderboard and rematch names fit six.
+    // J11: the points HUD and the tab scores show teams 5 and 6, also when players 1 to 4 pair up into two teams so
+    // only four teams play; the victory leaderboard and rematch names fit six.
     [Fact]
     public void ScoreDisplaysShowSixPlayers()
     {
         World.Reset();
         Session.OpenLobby();
         Host.Frames(5);
+        for (var id = 0; id < 4; id++) ScoreManager.Instance.SetTeam(id, id / 2);
         GameManager.Instance.StartGame();
         for (var take = 0; take < 3; take++) GameManager.Instance.EndTake(4);
         Host.Frames(3);

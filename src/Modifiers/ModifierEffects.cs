@@ -133,12 +133,13 @@ namespace JaldaTor.Modifiers
         }
 
         /// <summary>
-        /// Only lowers currentAmmo and never raises it. currentAmmo is not in Saved, so a lowered
+        /// Caps every magazine, but lowers currentAmmo only on a weapon nobody has taken, and never
+        /// raises it. currentAmmo is not in Saved, so a lowered
         /// count stays lowered when the weapon is reapplied later.
         /// </summary>
         private static void LimitAmmo(Weapon weapon)
         {
-            if (!weapon.needsAmmo || weapon.heldOnce) return;
+            if (!weapon.needsAmmo) return;
             var limit = FewBullets;
             // For reloading weapons, the magazine size is capped at 3 and the carried limit is two
             // magazines. A charge of 8 becomes 3 with a limit of 6, and a charge of 2 stays 2 with
@@ -148,7 +149,7 @@ namespace JaldaTor.Modifiers
                 weapon.ammoCharge = Mathf.Min(weapon.ammoCharge, FewBullets);
                 limit = weapon.ammoCharge * 2;
             }
-            if (weapon.currentAmmo <= limit) return;
+            if (weapon.currentAmmo <= limit || weapon.heldOnce) return;
             weapon.currentAmmo = limit;
             // currentAmmo is assigned before this call, so AmmoPatch sees the new value as no
             // decrease and lets the setter run without kicking or blocking.

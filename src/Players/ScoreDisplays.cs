@@ -46,8 +46,8 @@ internal static class ScoreDisplays
     {
         private static void Prefix(MatchPoitnsHUD __instance)
         {
-            // Vanilla matches with four or fewer teams keep the game's arrays untouched.
-            if (!MorePlayers.Preview && ScoreManager.Instance.TeamIdToPlayerIds.Count <= 4)
+            // Vanilla matches, whose team ids are all below 4, keep the game's arrays untouched.
+            if (!MorePlayers.Preview && ScoreManager.Instance.TeamIdToPlayerIds.Keys.All(team => team < 4))
             {
                 return;
             }
