@@ -264,6 +264,24 @@ public class WeaponTests
         }
     }
 
+    // Slow-Mo drawn second on a map favours the throwable from the take it comes on.
+    [Fact]
+    public void SlowMoFavoursThrowablesFromTheTakeItComesOn()
+    {
+        Host(RandomMode.MixedWeapons);
+        ScoreManager.Instance.takesToWinRound = 3;
+        Prefab("HandGrenade").AddComponent<DualLauncher>();
+        World.Only(JaldaTor.Modifiers.MapModifier.Kickback);
+        World.Set("Map Modifiers", "SlowMo", true);
+        World.Set("Map Modifiers", "MultiplePerMap", true);
+        do GameManager.Instance.StartGame();
+        while (JaldaTor.Modifiers.MapModifiers.Has(JaldaTor.Modifiers.MapModifier.SlowMo));
+        Gives(10);
+        NextRound();
+        Assert.True(JaldaTor.Modifiers.MapModifiers.Has(JaldaTor.Modifiers.MapModifier.SlowMo));
+        Assert.InRange(Gives(200).Count(w => w == "HandGrenade"), 100, 200);
+    }
+
     [Fact]
     public void CombosAreGivenOnlyWhenBothWeaponsAreTickedAndOneHanded()
     {

@@ -139,9 +139,9 @@ internal static class WeaponRandomizer
                 _pool = [.. allowed];
             }
         }
-        // Throwables, weapons with a DualLauncher component, are gathered only under SlowMo;
-        // otherwise the list is empty and BiasedPool always returns the pool.
-        _throwables = !MapModifiers.Has(MapModifier.SlowMo) ? [] : [.. _pool.Where(IsThrowable)];
+        // Throwables, weapons with a DualLauncher component, are favoured by BiasedPool only while
+        // SlowMo is on, which may come with a later take of the round.
+        _throwables = [.. _pool.Where(IsThrowable)];
 
         if (_roundMode == RandomMode.MixedWeapons)
         {
@@ -190,9 +190,9 @@ internal static class WeaponRandomizer
     }
 
     /// <summary>With SlowMo, a throwable is asked for about 60% of the time, not in proportion to the pool.</summary>
-    private static List<string> BiasedPool() => _throwables.Count > 0 && UnityEngine.Random.value < ThrowableChance ? _throwables : _pool;
+    private static List<string> BiasedPool() => MapModifiers.Has(MapModifier.SlowMo) && _throwables.Count > 0 && UnityEngine.Random.value < ThrowableChance ? _throwables : _pool;
 
-    /// <summary>Same 60%, for the weapon a dropper spawns. The whole list if the roll decides against it.</summary>
+    /// <summary>Same 60%, for the weapon Came Prepared hands out. The whole list if the roll decides against it.</summary>
     internal static List<GameObject> Favoured(List<GameObject> weapons)
     {
         if (!MapModifiers.Has(MapModifier.SlowMo) || UnityEngine.Random.value >= ThrowableChance) return weapons;
