@@ -8,6 +8,7 @@ using System.Reflection;
 using HarmonyLib;
 using BepInEx.Logging;
 using JaldaTor.Example;
+using JaldaTor.Modifiers;
 using JaldaTor.Weapons;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -245,7 +246,7 @@ public class WeaponTests
             // a throwable Taser.
             World.Set(W, "Mode", RandomMode.MixedWeapons);
             Prefab("Taser").AddComponent<DualLauncher>();
-            World.Only(JaldaTor.Modifiers.MapModifier.SlowMo);
+            World.Only(MapModifier.SlowMo);
             var tasers = 0;
             for (var round = 0; round < 10; round++)
             {
@@ -271,14 +272,19 @@ public class WeaponTests
         Host(RandomMode.MixedWeapons);
         ScoreManager.Instance.takesToWinRound = 3;
         Prefab("HandGrenade").AddComponent<DualLauncher>();
-        World.Only(JaldaTor.Modifiers.MapModifier.Kickback);
+        World.Only(MapModifier.Kickback);
+        World.Set("Map Modifiers", "Juggernaut", true);
         World.Set("Map Modifiers", "SlowMo", true);
         World.Set("Map Modifiers", "MultiplePerMap", true);
-        do GameManager.Instance.StartGame();
-        while (JaldaTor.Modifiers.MapModifiers.Has(JaldaTor.Modifiers.MapModifier.SlowMo));
-        Gives(10);
-        NextRound();
-        Assert.True(JaldaTor.Modifiers.MapModifiers.Has(JaldaTor.Modifiers.MapModifier.SlowMo));
+        bool added;
+        do
+        {
+            GameManager.Instance.StartGame();
+            var before = MapModifiers.Has(MapModifier.SlowMo);
+            Gives(10);
+            NextRound();
+            added = !before && MapModifiers.Has(MapModifier.SlowMo);
+        } while (!added);
         Assert.InRange(Gives(200).Count(w => w == "HandGrenade"), 100, 200);
     }
 

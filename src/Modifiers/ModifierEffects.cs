@@ -134,8 +134,8 @@ namespace JaldaTor.Modifiers
 
         /// <summary>
         /// Caps every magazine, but lowers currentAmmo only on a weapon nobody has taken, and never
-        /// raises it. currentAmmo is not in Saved, so a lowered
-        /// count stays lowered when the weapon is reapplied later.
+        /// raises it. currentAmmo is not in Saved, so a lowered count stays lowered when the weapon
+        /// is reapplied later.
         /// </summary>
         private static void LimitAmmo(Weapon weapon)
         {
