@@ -68,9 +68,7 @@ public class EffectTests
     public void BestThingsComeInThreeKeepsMagazinesAtThree()
     {
         World.Reset();
-        World.Only(MapModifier.BestThingsComeInThree);
-        World.Set("Map Modifiers", "Kickback", true);
-        World.Set("Map Modifiers", "SlowMo", true);
+        World.Only(MapModifier.BestThingsComeInThree, MapModifier.Kickback, MapModifier.SlowMo);
         World.Set("Map Modifiers", "MultiplePerMap", true);
         for (var seed = 0; !MapModifiers.Has(MapModifier.BestThingsComeInThree); seed++)
         {

@@ -16,6 +16,8 @@ public class ProjectionTests
     private static Transform Find(string name) =>
         Object.FindObjectsOfType<Transform>(true).First(t => t.name == name);
 
+    private static Transform Plate(int id) => Find(id < 4 ? "Marker" + id : "JaldaTorMarker" + (id + 1));
+
     private static Camera Eye() => Object.FindObjectsOfType<Camera>().First(c => c.targetTexture != null);
 
     private static RawImage Picture(LobbyController lobby, bool tab) =>
@@ -91,8 +93,7 @@ public class ProjectionTests
         float half = (slots.Max() - slots.Min()) / 7 / 2;
         for (int id = 0; id < 8; id++)
         {
-            var plate = Find(id < 4 ? "Marker" + id : "JaldaTorMarker" + (id + 1));
-            Assert.InRange(ShownX(picture, plate.position), slots[id] - half, slots[id] + half);
+            Assert.InRange(ShownX(picture, Plate(id).position), slots[id] - half, slots[id] + half);
             Assert.InRange(ShownX(picture, lobby.previews[id].transform.position), slots[id] - half, slots[id] + half);
         }
     }
@@ -106,8 +107,7 @@ public class ProjectionTests
         var lobby = Session.OpenLobby();
         Find("Marker2").position += Vector3.right * 0.2f;
         lobby.previews[2].transform.position += Vector3.right * 0.2f;
-        Vector3[] Placed() => Enumerable.Range(0, 8).Select(id => Find(id < 4 ? "Marker" + id : "JaldaTorMarker" + (id + 1)).position)
-            .Concat(lobby.previews.Select(p => p.transform.position)).ToArray();
+        Vector3[] Placed() => Enumerable.Range(0, 8).Select(id => Plate(id).position).Concat(lobby.previews.Select(p => p.transform.position)).ToArray();
         World.Set("Players", "Preview", true);
         Host.Frames(120);
         var first = Placed();

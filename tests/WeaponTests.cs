@@ -272,16 +272,13 @@ public class WeaponTests
         Host(RandomMode.MixedWeapons);
         ScoreManager.Instance.takesToWinRound = 3;
         Prefab("HandGrenade").AddComponent<DualLauncher>();
-        World.Only(MapModifier.Kickback);
-        World.Set("Map Modifiers", "Juggernaut", true);
-        World.Set("Map Modifiers", "SlowMo", true);
+        World.Only(MapModifier.Kickback, MapModifier.Juggernaut, MapModifier.SlowMo);
         World.Set("Map Modifiers", "MultiplePerMap", true);
         bool added;
         do
         {
             GameManager.Instance.StartGame();
             var before = MapModifiers.Has(MapModifier.SlowMo);
-            Gives(10);
             NextRound();
             added = !before && MapModifiers.Has(MapModifier.SlowMo);
         } while (!added);

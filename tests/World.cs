@@ -54,11 +54,11 @@ internal static class World
 
     public static void Set<T>(string section, string key, T value) => Entry<T>(section, key).Value = value;
 
-    // Only the given modifier can be rolled, on every map.
-    public static void Only(MapModifier modifier)
+    // Only the given modifiers can be rolled, on every map.
+    public static void Only(params MapModifier[] modifiers)
     {
         Set("Map Modifiers", "Enabled", true);
         foreach (var entry in Plugin.Config.Where(e => e.Key.Section == "Map Modifiers" && e.Value.SettingType == typeof(bool) && System.Enum.IsDefined(typeof(MapModifier), e.Key.Key)))
-            entry.Value.BoxedValue = entry.Key.Key == modifier.ToString();
+            entry.Value.BoxedValue = modifiers.Any(m => entry.Key.Key == m.ToString());
     }
 }
