@@ -40,7 +40,7 @@ internal class MapModifiers : MonoBehaviour
     /// Display name and description for each modifier. Its keys also create the config switches, so
     /// a modifier absent here can never be drawn.
     /// </summary>
-    private static readonly Dictionary<MapModifier, (string, string)> Info = new()
+    private static readonly Dictionary<MapModifier, (string Name, string Description)> Info = new()
     {
         { MapModifier.LightOnYourFeet, ("Light on your Feet", "low gravity") },
         { MapModifier.HeavySoles, ("Heavy Soles", "heavy gravity") },
@@ -127,9 +127,9 @@ internal class MapModifiers : MonoBehaviour
         
         // The description becomes the config text with its first letter upper-cased and a full
         // stop added, so "low gravity" becomes "Low gravity.".
-        foreach (var (modifier, word) in Info)
+        foreach (var (modifier, (_, description)) in Info)
             Pool[modifier] = config.Bind("Map Modifiers", modifier.ToString(), true,
-                $"{char.ToUpper(word.Item2[0])}{word.Item2[1..]}.");
+                $"{char.ToUpper(description[0])}{description[1..]}.");
 
         // A single hidden object survives scene loads and carries both this component and
         // ModifierExtras, so Update keeps running across maps.
@@ -150,7 +150,7 @@ internal class MapModifiers : MonoBehaviour
         };
     }
 
-    private static string Label(MapModifier modifier) => Info[modifier].Item1 + ": " + Info[modifier].Item2;
+    private static string Label(MapModifier modifier) => Info[modifier].Name + ": " + Info[modifier].Description;
 
     private void Update()
     {
@@ -197,8 +197,8 @@ internal class MapModifiers : MonoBehaviour
 
             Set(set);
         }
-        else if (message.username == "jaldator.grenade") ModifierExtras.OnGrenadeMessage(message.message);
-        else if (message.username == "jaldator.swap") ModifierExtras.OnSwapMessage(message.message);
+        else if (message.username == ModifierExtras.GrenadeTag) ModifierExtras.OnGrenadeMessage(message.message);
+        else if (message.username == ModifierExtras.SwapTag) ModifierExtras.OnSwapMessage(message.message);
     }
 
     /// <summary>
@@ -422,7 +422,7 @@ internal class MapModifiers : MonoBehaviour
             var pause = PauseManager.Instance;
             if (Active.Count == 0 || pause == null || pause.inMainMenu) return;
 
-            var names = string.Join(", ", Active.Select(m => Info[m].Item1.ToLower()));
+            var names = string.Join(", ", Active.Select(m => Info[m].Name.ToLower()));
             var mapText = TabMapText(__instance);
             // Two active modifiers, for example, append "     modifiers :  spider, big heads" to
             // the tab's map text.

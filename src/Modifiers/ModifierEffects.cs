@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace JaldaTor.Modifiers
 {
-    /// <summary>Vanilla-mechanic modifier effects layered on the game's own systems, applied while a Modifiers challenge runs.</summary>
+    /// <summary>Vanilla-mechanic modifier effects layered on the game's own systems, applied while their map modifier is active.</summary>
     internal static class ModifierEffects
     {
         /// <summary>Weapon stats as the game's own scripts set them, restored before the modifiers are applied again.</summary>
@@ -51,18 +51,18 @@ namespace JaldaTor.Modifiers
         /// Most of these are multipliers on the game's own values. FewBullets, BodyDemonHead, the
         /// kick values and the stick values are used as absolute numbers.
         /// </summary>
-        private const float MoonGravity = 0.45f;
-        private const float LeadGravity = 1.7f;
-        private const float OverdriveSpeed = 1.6f;
-        private const float TriggerHappyInterval = 0.6f;
-        private const float TriggerHappySpread = 1.5f;
-        private const float TriggerHappyExtraSpread = 0.02f;
+        private const float LightOnYourFeetGravity = 0.45f;
+        private const float HeavySolesGravity = 1.7f;
+        private const float GottaGoFastSpeed = 1.6f;
+        private const float SpreadItInterval = 0.6f;
+        private const float SpreadItSpread = 1.5f;
+        private const float SpreadItExtraSpread = 0.02f;
         private const int FewBullets = 3;
         private const float HeadhunterBody = 0.6f;
         private const float HeadhunterHead = 2.5f;
         private const float BodyDemonHead = 0.5f;
-        private const float GlassDamage = 100f;
-        private const float ThickSkinHealth = 2f;
+        private const float OneShotOneKillDamage = 100f;
+        private const float JuggernautHealth = 2f;
         private const float HighJump = 2.25f;
         private const float IceAcceleration = 0.08f;
         private const float IceDeceleration = 0.015f;
@@ -111,9 +111,9 @@ namespace JaldaTor.Modifiers
             // × 1.5 + 0.02 = 0.17.
             if (MapModifiers.Has(MapModifier.SpreadIt))
             {
-                weapon.timeBetweenFire *= TriggerHappyInterval;
-                weapon.minSpread = weapon.minSpread * TriggerHappySpread + TriggerHappyExtraSpread;
-                weapon.maxSpread = weapon.maxSpread * TriggerHappySpread + TriggerHappyExtraSpread;
+                weapon.timeBetweenFire *= SpreadItInterval;
+                weapon.minSpread = weapon.minSpread * SpreadItSpread + SpreadItExtraSpread;
+                weapon.maxSpread = weapon.maxSpread * SpreadItSpread + SpreadItExtraSpread;
             }
             // With Headhunter, damage 30 becomes 18 and a head multiplier of 2 becomes 5.
             // BodyDemon runs next and overwrites the head multiplier with 0.5 when it is also
@@ -129,7 +129,7 @@ namespace JaldaTor.Modifiers
                 LimitAmmo(weapon);
             // This runs after Headhunter, so with both flags damage 30 ends up as 18 × 100 = 1800.
             if (MapModifiers.Has(MapModifier.OneShotOneKill))
-                weapon.damage *= GlassDamage;
+                weapon.damage *= OneShotOneKillDamage;
         }
 
         /// <summary>
@@ -212,7 +212,7 @@ namespace JaldaTor.Modifiers
             {
                 if (MapModifiers.Has(MapModifier.Juggernaut))
                 {
-                    __instance.health *= 2f;
+                    __instance.health *= JuggernautHealth;
                     __instance.fullHealth = __instance.health;
                 }
             }
@@ -344,9 +344,9 @@ namespace JaldaTor.Modifiers
             {
                 __state = new Movement { Gravity = __instance.gravityMultiplier, Jump = __instance.jumpForce };
                 if (MapModifiers.Has(MapModifier.LightOnYourFeet))
-                    __instance.gravityMultiplier *= MoonGravity;
+                    __instance.gravityMultiplier *= LightOnYourFeetGravity;
                 if (MapModifiers.Has(MapModifier.HeavySoles))
-                    __instance.gravityMultiplier *= LeadGravity;
+                    __instance.gravityMultiplier *= HeavySolesGravity;
                 if (MapModifiers.Has(MapModifier.GottaGoHigh))
                     __instance.jumpForce *= HighJump;
                 // While sticking, zeroing gravity and vertical motion holds the owner in place.
@@ -416,7 +416,7 @@ namespace JaldaTor.Modifiers
                 // With GottaGoFast, a movement factor of 5 becomes 8 for this input pass.
                 __state = __instance.movementFactor;
                 if (MapModifiers.Has(MapModifier.GottaGoFast))
-                    __instance.movementFactor *= OverdriveSpeed;
+                    __instance.movementFactor *= GottaGoFastSpeed;
             }
 
             static void Postfix(FirstPersonController __instance, float __state) => __instance.movementFactor = __state;

@@ -55,6 +55,10 @@ internal class ModifierExtras : MonoBehaviour
     /// </summary>
     private const float GrenadeRadius = 4f;
     private const float GrenadeRagdollForce = 4f;
+    /// <summary>
+    /// Taken from a victim on top of its remaining health, so the blast always kills.
+    /// </summary>
+    private const float GrenadeOverkill = 10f;
 
     public const string SwapTag = "jaldator.swap";
     private const float TinySize = 0.5f;
@@ -285,10 +289,8 @@ internal class ModifierExtras : MonoBehaviour
 
             // HideAndDontSave keeps the material out of the hierarchy and out of scene saving and
             // unloading.
-            var material = new Material(shader) { name = XrayName, hideFlags = HideFlags.HideAndDontSave };
             // A late render queue draws it after the ordinary scene geometry.
-            material.renderQueue = 4000;
-            _xray = material;
+            _xray = new Material(shader) { name = XrayName, hideFlags = HideFlags.HideAndDontSave, renderQueue = 4000 };
             _xray.SetInt("_SrcBlend", 5);
             _xray.SetInt("_DstBlend", 10);
             _xray.SetInt("_Cull", 2);
@@ -465,23 +467,23 @@ internal class ModifierExtras : MonoBehaviour
 
         // Picks the nearest spawned, never-held weapon with an ItemBehaviour on layer 7, which
         // need not be one of the copies from SpawnWeapons.
-        var crate = GameObject.FindObjectsOfType<Weapon>()
+        var nearest = GameObject.FindObjectsOfType<Weapon>()
             .Where(w => w.gameObject.layer == 7 && !w.heldOnce && w.IsSpawned
                         && w.GetComponent<ItemBehaviour>() != null)
             .OrderBy(w => Vector3.Distance(w.transform.position, player.transform.position))
             .FirstOrDefault();
         // For example, if the nearest weapon is 2.5 units away it is skipped, and the search
         // repeats each tick until the timeout.
-        if (crate == null || Vector3.Distance(crate.transform.position, player.transform.position) > ArmedReach)
+        if (nearest == null || Vector3.Distance(nearest.transform.position, player.transform.position) > ArmedReach)
         {
             return;
         }
 
         // Set before the pickup steps so a failure below does not retry every tick.
         _armedDone = true;
-        var weapon = crate.gameObject;
+        var weapon = nearest.gameObject;
         var behaviour = weapon.GetComponent<ItemBehaviour>();
-        var both = crate.requireBothHands;
+        var both = nearest.requireBothHands;
         // camChildIndex selects the hold point from either the two-hand or the right-hand array.
         var target = (both ? pickup.pickupPositionBothHand : pickup.pickupPositionRightHand)[behaviour.camChildIndex];
 
@@ -507,12 +509,12 @@ internal class ModifierExtras : MonoBehaviour
     public static void OnGrenadeMessage(string text)
     {
         var bits = text.Split('|');
-        if (bits.Length == 4 && int.TryParse(bits[0], out var selfId)
+        if (bits.Length == 4 && int.TryParse(bits[0], out var ownerId)
             && float.TryParse(bits[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
             && float.TryParse(bits[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
             && float.TryParse(bits[3], NumberStyles.Float, CultureInfo.InvariantCulture, out var z))
         {
-            _instance.StartCoroutine(Grenade(selfId, new Vector3(x, y, z)));
+            _instance.StartCoroutine(Grenade(ownerId, new Vector3(x, y, z)));
         }
     }
 
@@ -542,13 +544,13 @@ internal class ModifierExtras : MonoBehaviour
         // The id comes from the client linked to the dead body's playerValues, or -1 when there is
         // none. Example line: "4|1.5|0|-3.25".
         var at = dead.transform.position + Vector3.up;
-        var owner = dead.sync___get_value_playerValues();
-        var shooter = owner != null ? owner.sync___get_value_playerClient() : null;
-        var self = shooter != null ? shooter.PlayerId : -1;
-        var line = string.Join("|", new[] { self.ToString() }
-            .Concat(new[] { at.x, at.y, at.z }.Select(v => v.ToString("0.###", CultureInfo.InvariantCulture))));
+        var values = dead.sync___get_value_playerValues();
+        var client = values != null ? values.sync___get_value_playerClient() : null;
+        var ownerId = client != null ? client.PlayerId : -1;
+        var line = string.Join("|", new[] { ownerId.ToString() }
+            .Concat(new[] { at.x, at.y, at.z }.Select(Number)));
         MapModifiers.Broadcast(GrenadeTag, line);
-        _instance.StartCoroutine(Grenade(self, at));
+        _instance.StartCoroutine(Grenade(ownerId, at));
     }
 
     private static IEnumerator Grenade(int owner, Vector3 position)
@@ -624,7 +626,7 @@ internal class ModifierExtras : MonoBehaviour
             // Marks the victim killed, removes more than its remaining health, then triggers the
             // explosion death with the ragdoll pushed away from the blast.
             victim.RpcLogic___ChangeKilledState_1140765316(true);
-            victim.RpcLogic___RemoveHealth_431000436(victim.sync___get_value_health() + SwapTime);
+            victim.RpcLogic___RemoveHealth_431000436(victim.sync___get_value_health() + GrenadeOverkill);
             victim.RpcLogic___ExplodeServer_576886416(false, true, victim.gameObject.name,
                 victim.transform.position - position, GrenadeRagdollForce, position);
             if (died != null)

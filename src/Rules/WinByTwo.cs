@@ -21,8 +21,8 @@ internal static class WinByTwo
     /// <summary>True when the leader's score leaves the lead needed, whoever is behind.</summary>
     public static bool HasLead(IEnumerable<int> scores)
     {
-        var order = scores.ToList();
-        return order.Count > 0 && order.Max() - RunnerUp(order) >= Lead;
+        var all = scores.ToList();
+        return all.Count > 0 && all.Max() - RunnerUp(all) >= Lead;
     }
 
     /// <summary>

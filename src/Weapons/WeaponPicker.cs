@@ -50,8 +50,8 @@ internal class WeaponPicker(Func<double> random)
         }
         // If names from the nonLethal set are at least half of what is left, only those are
         // offered: 2 of 4 left gives a choice between those 2, while 1 of 3 keeps all 3.
-        var lethal = left.Where(nonLethal.Contains).ToList();
-        return lethal.Count > 0 && 2 * lethal.Count >= left.Count ? lethal : left;
+        var nonLethalLeft = left.Where(nonLethal.Contains).ToList();
+        return nonLethalLeft.Count > 0 && 2 * nonLethalLeft.Count >= left.Count ? nonLethalLeft : left;
     }
 
     private string Weighted(List<string> candidates)

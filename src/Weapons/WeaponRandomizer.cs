@@ -163,7 +163,7 @@ internal static class WeaponRandomizer
     {
         // A combo qualifies only if both names are in the allowed list by exact name and neither
         // weapon needs both hands; keys look like "SawedOff + Taser".
-        var combos = Enumerable.Where(WeaponSets.Combos, c => allowed.Contains(c.Item1) && allowed.Contains(c.Item2) && OneHanded(c.Item1) && OneHanded(c.Item2))
+        var combos = WeaponSets.Combos.Where(c => allowed.Contains(c.Item1) && allowed.Contains(c.Item2) && OneHanded(c.Item1) && OneHanded(c.Item2))
             .ToDictionary(c => c.Item1 + " + " + c.Item2);
         var pick = ComboPicker.Pick(combos.Keys, _order.Value);
         if (pick == null)
@@ -262,7 +262,7 @@ internal static class WeaponRandomizer
     [HarmonyPatch]
     private static class ForceRandomWeaponsPatch
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(ItemSpawner), nameof(ItemSpawner.Spawn));
             yield return AccessTools.Method(typeof(WeaponDropper), nameof(WeaponDropper.Spawn));
