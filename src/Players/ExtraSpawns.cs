@@ -116,7 +116,7 @@ internal static class ExtraSpawns
         {
             // The ray starts half a unit above the spot and reaches 2 units down, so floor up to
             // 1.5 units below counts. Triggers and layer 2 are ignored.
-            if (!Physics.Raycast(spot.Position + Vector3.up * 0.5f, Vector3.down, out _, 2f, ~(1 << 2), QueryTriggerInteraction.Ignore))
+            if (!Physics.Raycast(spot.Position + Vector3.up * 0.5f, Vector3.down, out _, 2f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
                 Plugin.Log.LogWarning(scene.name + ": the saved spawn point at " + spot.Position + " has no floor any more, using another for now.");
                 continue;
@@ -201,7 +201,7 @@ internal static class ExtraSpawns
                 if (Blocked(eyes, ahead)) break;
 
                 // Only ever onto something that can be walked on
-                if (!Physics.Raycast(ahead, Vector3.down, out var down, 1.9f, ~(1 << 2), QueryTriggerInteraction.Ignore)) break;
+                if (!Physics.Raycast(ahead, Vector3.down, out var down, 1.9f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) break;
                 // Casting down from eye height for 1.9 units finds ground from 1.2 above to 0.7
                 // below the current step. A normal with y under 0.75 is a slope steeper than about
                 // 41 degrees.
@@ -220,7 +220,7 @@ internal static class ExtraSpawns
     /// <summary>
     /// Any non-trigger collider outside layer 2 between the two points blocks the step.
     /// </summary>
-    private static bool Blocked(Vector3 from, Vector3 to) => Physics.Linecast(from, to, ~(1 << 2), QueryTriggerInteraction.Ignore);
+    private static bool Blocked(Vector3 from, Vector3 to) => Physics.Linecast(from, to, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
 
     /// <summary>
     /// Room for a standing player, with no kill, damage or teleport zone close by.
@@ -232,10 +232,10 @@ internal static class ExtraSpawns
         var feet = ground + Vector3.up * 0.75f;
         var head = ground + Vector3.up * 1.7f;
 
-        if (Physics.CheckCapsule(feet, head, 0.5f, ~(1 << 2), QueryTriggerInteraction.Ignore)) return false;
+        if (Physics.CheckCapsule(feet, head, 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)) return false;
         // A wider radius over every layer, with triggers included, so tagged trigger zones are
         // found too.
-        return !Physics.OverlapCapsule(feet, head, 0.8f, -1, QueryTriggerInteraction.Collide)
+        return !Physics.OverlapCapsule(feet, head, 0.8f, Physics.AllLayers, QueryTriggerInteraction.Collide)
             .Any(c => c.CompareTag("Killz") || c.CompareTag("DamageZone") || c.CompareTag("Teleport"));
     }
 

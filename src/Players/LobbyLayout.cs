@@ -304,8 +304,8 @@ namespace JaldaTor.Players
 
             public static void Apply(Transform card, bool fit)
             {
-                CardFit __instance = card.GetComponent<CardFit>();
-                if (__instance == null)
+                CardFit cardFit = card.GetComponent<CardFit>();
+                if (cardFit == null)
                 {
                     // Cards that have never been narrowed get no component, so lobbies of four or
                     // fewer leave the cards untouched.
@@ -314,64 +314,64 @@ namespace JaldaTor.Players
                         return;
                     }
 
-                    __instance = card.gameObject.AddComponent<CardFit>();
+                    cardFit = card.gameObject.AddComponent<CardFit>();
                     // Missing "playername" or "readytext" children give null, and the matching
                     // part of the change is skipped.
-                    __instance.Name = card.Find("playername")?.GetComponent<TextMeshProUGUI>();
-                    __instance.Ready = card.Find("readytext") as RectTransform;
+                    cardFit.Name = card.Find("playername")?.GetComponent<TextMeshProUGUI>();
+                    cardFit.Ready = card.Find("readytext") as RectTransform;
 
-                    if (__instance.Name != null)
+                    if (cardFit.Name != null)
                     {
-                        __instance.NamePosition = __instance.Name.rectTransform.anchoredPosition;
-                        __instance.NameSize = __instance.Name.rectTransform.sizeDelta;
-                        __instance.FontSize = __instance.Name.fontSize;
+                        cardFit.NamePosition = cardFit.Name.rectTransform.anchoredPosition;
+                        cardFit.NameSize = cardFit.Name.rectTransform.sizeDelta;
+                        cardFit.FontSize = cardFit.Name.fontSize;
                     }
-                    if (__instance.Ready != null)
+                    if (cardFit.Ready != null)
                     {
-                        __instance.ReadyPosition = __instance.Ready.anchoredPosition;
+                        cardFit.ReadyPosition = cardFit.Ready.anchoredPosition;
                     }
                 }
 
                 // Apply runs every frame but changes the card only when the fit switches.
-                if (__instance.Fitted == fit)
+                if (cardFit.Fitted == fit)
                 {
                     return;
                 }
-                __instance.Fitted = fit;
+                cardFit.Fitted = fit;
 
-                if (__instance.Name != null)
+                if (cardFit.Name != null)
                 {
-                    RectTransform name = __instance.Name.rectTransform;
+                    RectTransform name = cardFit.Name.rectTransform;
                     // For example, an original width of 250 gives 120 removed. Moving the name
                     // left by 60 keeps its left edge in place when its pivot is centred.
-                    float ripped = __instance.NameSize.x - NameWidth;
+                    float removed = cardFit.NameSize.x - NameWidth;
 
                     name.sizeDelta = fit
-                        ? new Vector2(NameWidth, __instance.NameSize.y) : __instance.NameSize;
+                        ? new Vector2(NameWidth, cardFit.NameSize.y) : cardFit.NameSize;
                     name.anchoredPosition = fit
-                        ? __instance.NamePosition - new Vector2(ripped / 2, 0) : __instance.NamePosition;
+                        ? cardFit.NamePosition - new Vector2(removed / 2, 0) : cardFit.NamePosition;
 
-                    __instance.Name.enableWordWrapping = !fit;
-                    __instance.Name.overflowMode = fit ? TextOverflowModes.Ellipsis : TextOverflowModes.Overflow;
+                    cardFit.Name.enableWordWrapping = !fit;
+                    cardFit.Name.overflowMode = fit ? TextOverflowModes.Ellipsis : TextOverflowModes.Overflow;
                     // When narrowed, auto-sizing shrinks the name to between 60% and 100% of its
                     // original size before the ellipsis cuts it.
-                    __instance.Name.fontSizeMax = __instance.FontSize;
-                    __instance.Name.fontSizeMin = __instance.FontSize * 0.6f;
-                    __instance.Name.enableAutoSizing = fit;
+                    cardFit.Name.fontSizeMax = cardFit.FontSize;
+                    cardFit.Name.fontSizeMin = cardFit.FontSize * 0.6f;
+                    cardFit.Name.enableAutoSizing = fit;
                     // Turning auto-sizing off leaves the last auto-sized value, so the original
                     // size is set back explicitly.
                     if (!fit)
                     {
-                        __instance.Name.fontSize = __instance.FontSize;
+                        cardFit.Name.fontSize = cardFit.FontSize;
                     }
                 }
 
-                if (__instance.Ready != null)
+                if (cardFit.Ready != null)
                 {
                     // Narrowed, the Ready mark goes to the horizontal centre at its original
                     // height.
-                    __instance.Ready.anchoredPosition = fit
-                        ? new Vector2(0f, __instance.ReadyPosition.y) : __instance.ReadyPosition;
+                    cardFit.Ready.anchoredPosition = fit
+                        ? new Vector2(0f, cardFit.ReadyPosition.y) : cardFit.ReadyPosition;
                 }
             }
         }
@@ -591,15 +591,14 @@ namespace JaldaTor.Players
                         "Expected markers 0 to 3, found " + string.Join(", ", found.Keys) + ".");
                 }
 
-                Transform parent = found[3].transform.parent;
-                _parent = parent;
+                _parent = found[3].transform.parent;
 
                 for (int id = 0; id < _all.Length; id++)
                 {
                     if (!found.TryGetValue(id, out PopulateMenuSlots slot))
                     {
                         // Copies are made from marker three and put under its parent.
-                        slot = Instantiate(found[3].gameObject, parent, false).GetComponent<PopulateMenuSlots>();
+                        slot = Instantiate(found[3].gameObject, _parent, false).GetComponent<PopulateMenuSlots>();
                         slot.name = $"JaldaTorMarker{id + 1}";
                         // The private id field is written so that the copy's own code and the
                         // marker patch see its slot number.
@@ -620,7 +619,7 @@ namespace JaldaTor.Players
                 // Each slot's home is passed as a world point, taken from the marker's home
                 // centre.
                 _projection = new SlotProjection(row, "plates", found[3].gameObject.layer,
-                    id => parent.TransformPoint(_all[id].HomeCenter));
+                    id => _parent.TransformPoint(_all[id].HomeCenter));
             }
 
             private Marker Measure(Transform marker)

@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using TMPro;
 using UnityEngine;
 
@@ -20,20 +21,20 @@ internal static class ScoreDisplays
     /// Field refs both read and write private arrays, so assigning through them in Extend replaces
     /// the HUD's own arrays.
     /// </summary>
-    private static readonly HarmonyLib.AccessTools.FieldRef<MatchPoitnsHUD, UnityEngine.Material[]> Colors =
-        HarmonyLib.AccessTools.FieldRefAccess<MatchPoitnsHUD, UnityEngine.Material[]>("activeMaterials");
+    private static readonly AccessTools.FieldRef<MatchPoitnsHUD, Material[]> Colors =
+        AccessTools.FieldRefAccess<MatchPoitnsHUD, Material[]>("activeMaterials");
 
-    private static readonly HarmonyLib.AccessTools.FieldRef<MatchPoitnsHUD, UnityEngine.MeshRenderer[]> Markers =
-        HarmonyLib.AccessTools.FieldRefAccess<MatchPoitnsHUD, UnityEngine.MeshRenderer[]>("secondaryPointObjects");
+    private static readonly AccessTools.FieldRef<MatchPoitnsHUD, MeshRenderer[]> Markers =
+        AccessTools.FieldRefAccess<MatchPoitnsHUD, MeshRenderer[]>("secondaryPointObjects");
 
-    private static readonly HarmonyLib.AccessTools.FieldRef<MatchPoitnsHUD, TMPro.TMP_Text[]> Numbers =
-        HarmonyLib.AccessTools.FieldRefAccess<MatchPoitnsHUD, TMPro.TMP_Text[]>("pointsTexts");
+    private static readonly AccessTools.FieldRef<MatchPoitnsHUD, TMP_Text[]> Numbers =
+        AccessTools.FieldRefAccess<MatchPoitnsHUD, TMP_Text[]>("pointsTexts");
 
     /// <summary>
     /// Tints for the added material slots 4 to 7, in order; the modulo in Extend wraps back to the
     /// first if more slots are ever filled.
     /// </summary>
-    private static readonly UnityEngine.Color[] ExtraColors =
+    private static readonly Color[] ExtraColors =
     {
         new(0.72f, 0.38f, 1f),
         new(0.25f, 0.90f, 0.90f),
@@ -41,7 +42,7 @@ internal static class ScoreDisplays
         new(0.95f, 0.95f, 0.95f)
     };
 
-    [HarmonyLib.HarmonyPatch(typeof(MatchPoitnsHUD), "UpdateVisuals", new[] { typeof(int), typeof(Dictionary<int, int>) })]
+    [HarmonyPatch(typeof(MatchPoitnsHUD), "UpdateVisuals", new[] { typeof(int), typeof(Dictionary<int, int>) })]
     private static class PointMarkersPatch
     {
         private static void Prefix(MatchPoitnsHUD __instance)
@@ -104,12 +105,12 @@ internal static class ScoreDisplays
             {
                 // Markers continue the spacing of the first two: with 2 markers the first clone
                 // sits one step past the second, the next one two steps past it.
-                int marker = markers.Count - 1;
+                int steps = markers.Count - 1;
                 MeshRenderer clone = UnityEngine.Object.Instantiate(markers[1], secondPoint.parent, false);
                 // The suffix matches the label the marker shows, e.g. the third marker (index 2)
                 // is named 5.
                 clone.name = $"JaldaTorPoints{markers.Count + 3}";
-                clone.transform.localPosition = secondPoint.localPosition + step * marker;
+                clone.transform.localPosition = secondPoint.localPosition + step * steps;
                 markers.Add(clone);
 
                 TMP_Text original = numbers[3];
@@ -126,7 +127,7 @@ internal static class ScoreDisplays
                 {
                     TMP_Text copy = UnityEngine.Object.Instantiate(original, original.transform.parent, false);
                     copy.name = $"JaldaTorPointsText{numbers.Count + 1}";
-                    copy.transform.position = original.transform.position + secondPoint.parent.TransformVector(step * marker);
+                    copy.transform.position = original.transform.position + secondPoint.parent.TransformVector(step * steps);
                     numbers.Add(copy);
                 }
             }
@@ -152,7 +153,7 @@ internal static class ScoreDisplays
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(TabScreen), "Update")]
+    [HarmonyPatch(typeof(TabScreen), "Update")]
     private static class TabScoresPatch
     {
         /// <summary>
@@ -214,7 +215,7 @@ internal static class ScoreDisplays
             // cloned until there are eight.
             string[] scoreFields = { "scoreOne", "scoreTwo", "scoreThree", "scoreFour" };
             var scores = scoreFields.Select(name =>
-                    HarmonyLib.Traverse.Create(screen).Field(name).GetValue<TextMeshProUGUI>().rectTransform)
+                    Traverse.Create(screen).Field(name).GetValue<TextMeshProUGUI>().rectTransform)
                 .ToList();
             while (scores.Count < 8)
             {
@@ -228,13 +229,13 @@ internal static class ScoreDisplays
             // The caption is a direct child of the screen whose text starts with "score"; when
             // none exists, layout skips it.
             Caption = screen.GetComponentsInChildren<TextMeshProUGUI>(true)
-                .FirstOrDefault(t => (UnityEngine.Object)t.transform.parent == screen.transform && t.text.StartsWith("score"))
+                .FirstOrDefault(t => t.transform.parent == screen.transform && t.text.StartsWith("score"))
                 ?.rectTransform;
             CaptionHome = Caption != null ? Caption.anchoredPosition : Vector2.zero;
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(VictoryMenuUI), "Start")]
+    [HarmonyPatch(typeof(VictoryMenuUI), "Start")]
     private static class LeaderboardPatch
     {
         private static void Postfix(GameObject ___cellParent)
@@ -249,12 +250,12 @@ internal static class ScoreDisplays
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(VictoryMenu), "Start")]
+    [HarmonyPatch(typeof(VictoryMenu), "Start")]
     private static class RematchNamesPatch
     {
         private static void Postfix(TMP_Text ___playersText)
         {
-            if ((UnityEngine.Object)___playersText == null || ClientInstance.playerInstances.Count <= 4)
+            if (___playersText == null || ClientInstance.playerInstances.Count <= 4)
             {
                 return;
             }

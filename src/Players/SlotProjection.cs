@@ -87,7 +87,7 @@ internal class SlotProjection(LobbyLayout.Row row, string name, int layer, Func<
     private Rect Frame()
     {
         var rect = Picture.rectTransform;
-        var size = Vector2.Scale(rect.rect.size, (Vector2)rect.localScale);
+        var size = Vector2.Scale(rect.rect.size, rect.localScale);
         var pivot = (Vector2)rect.localPosition - row.Space.rect.center;
         return new Rect(pivot - Vector2.Scale(rect.pivot, size), size);
     }

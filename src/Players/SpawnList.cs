@@ -37,15 +37,15 @@ internal static class SpawnList
     public static List<SavedSpawn> Get(string map)
     {
         Load();
-        _own.TryGetValue(map, out var placed);
+        _own.TryGetValue(map, out var saved);
 
         // For example, saved points with at least one Placed entry are returned even when the map
         // also has built-in points; with no Placed entry the built-in list wins.
-        if (placed != null && placed.Any(s => s.Origin == SpawnOrigin.Placed)) return placed;
+        if (saved != null && saved.Any(s => s.Origin == SpawnOrigin.Placed)) return saved;
         
         // With no built-in entry the saved list is returned, which is null when the map is in
         // neither source.
-        return _builtIn.TryGetValue(map, out var points) ? points : placed;
+        return _builtIn.TryGetValue(map, out var points) ? points : saved;
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ internal static class SpawnList
 
             points.Add(new SavedSpawn
             {
-                Origin = (SpawnOrigin)System.Enum.Parse(typeof(SpawnOrigin), parts[0], true),
+                Origin = System.Enum.Parse<SpawnOrigin>(parts[0], true),
                 Position = new Vector3(fields[0], fields[1], fields[2]),
                 Angle = fields[3]
             });

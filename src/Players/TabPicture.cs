@@ -70,13 +70,13 @@ internal class TabPicture
         var ratio = _tab.Spacing / _lobby.Spacing;
         // The vertical stretch keeps the game's measured aspect: with a zoom of 2 by 1 and a ratio
         // of 1.5, it is 1 × 1.5 / 2 = 0.75.
-        var lowerRatio = gameZoomY * ratio / gameZoomX;
+        var verticalRatio = gameZoomY * ratio / gameZoomX;
 
         // Converts the character middle from view coordinates into the picture's position within
         // the row, through the recorded crop and rectangle.
-        var linesY = _home.y + (viewZero.y + CharacterMiddle * viewStep.y - _homeCrop.y) / _homeCrop.height * _home.height;
+        var middleY = _home.y + (viewZero.y + CharacterMiddle * viewStep.y - _homeCrop.y) / _homeCrop.height * _home.height;
         
-        var markerHome = new Vector2(_tab.X(0), linesY * _tab.Scale);
+        var markerHome = new Vector2(_tab.X(0), middleY * _tab.Scale);
         
         var markerNow = new Vector2(_lobby.X(0), _lobby.ScaleHeight(CharacterMiddle));
         
@@ -88,8 +88,8 @@ internal class TabPicture
         // Maps the block back into the lobby's layout space: offsets from the tab marker are
         // divided by the stretch factors and added to the lobby marker.
         var blockNow = new Rect(markerNow.x + (block.x - markerHome.x) / ratio,
-                                markerNow.y + (block.y - markerHome.y) / lowerRatio,
-                                block.width / ratio, block.height / lowerRatio);
+                                markerNow.y + (block.y - markerHome.y) / verticalRatio,
+                                block.width / ratio, block.height / verticalRatio);
 
         // The part of the map it is cropped to.
         _picture.uvRect = new Rect(viewZero.x + blockNow.x * viewStep.x,
@@ -106,7 +106,7 @@ internal class TabPicture
             _homePosition.x + block.x + transform.pivot.x * block.width - (_home.x + transform.pivot.x * _home.width),
             _homePosition.y);
 
-        Plugin.Log.LogInfo($"Tab characters: game crop {_homeCrop} zoom {gameZoomX:0.00}x{gameZoomY:0.00}, now crop {_picture.uvRect} zoom {ratio:0.00}x{lowerRatio:0.00}");
+        Plugin.Log.LogInfo($"Tab characters: game crop {_homeCrop} zoom {gameZoomX:0.00}x{gameZoomY:0.00}, now crop {_picture.uvRect} zoom {ratio:0.00}x{verticalRatio:0.00}");
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ internal class TabPicture
 
         // The recorded rectangle is the image's rect scaled by localScale, placed relative to the
         // Space's centre, with the pivot locating its corner.
-        var size = Vector2.Scale(rect.rect.size, (Vector2)rect.localScale);
+        var size = Vector2.Scale(rect.rect.size, rect.localScale);
         var center = (Vector2)rect.localPosition - _tab.Space.rect.center;
         _home = new Rect(center - Vector2.Scale(rect.pivot, size), size);
 

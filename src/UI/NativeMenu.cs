@@ -184,10 +184,10 @@ internal class NativeMenu : MonoBehaviour
         _lobbySettings = box;
 
         // The opener button sits 42 units above the game's customize button, in the same box.
-        Button mods = MakeButton(box, "JaldaTor Settings", () => Toggle());
-        mods.transform.GetComponent<RectTransform>().anchoredPosition =
+        Button opener = MakeButton(box, "JaldaTor Settings", () => Toggle());
+        opener.transform.GetComponent<RectTransform>().anchoredPosition =
             source.transform.GetComponent<RectTransform>().anchoredPosition + new Vector2(0f, 42f);
-        mods.name = "JaldaTorSettingsButton";
+        opener.name = "JaldaTorSettingsButton";
     }
 
     private void Close()
@@ -232,7 +232,7 @@ internal class NativeMenu : MonoBehaviour
 
         // The title spans the top strip. Its right edge stops 160 units in, clear of the close
         // button, which spans 28 to 138 units from the right (110 wide at -28).
-        RectTransform title = MakeText(panel, "JaldaTor <size=50%>0.5.1</size>", 44f, Soft, TextAlignmentOptions.Center).rectTransform;
+        RectTransform title = MakeText(panel, Plugin.Name + " <size=50%>" + Plugin.Version + "</size>", 44f, Soft, TextAlignmentOptions.Center).rectTransform;
         title.anchorMin = new Vector2(0f, 1f);
         title.anchorMax = new Vector2(1f, 1f);
         title.pivot = new Vector2(0.5f, 1f);
@@ -581,7 +581,7 @@ internal class NativeMenu : MonoBehaviour
         control.localScale = Vector3.one;
 
         // The caption is a sibling in the row, not part of the dropdown.
-        RectTransform captionRect = ((RectTransform)MakeText(parent, caption, 14f, Bright, TextAlignmentOptions.Center).transform);
+        RectTransform captionRect = MakeText(parent, caption, 14f, Bright, TextAlignmentOptions.Center).rectTransform;
         captionRect.anchorMin = captionRect.anchorMax = captionRect.pivot = Vector2.zero;
         captionRect.anchoredPosition = new Vector2(0f, 30f);
         captionRect.sizeDelta = new Vector2(500f, 18f);

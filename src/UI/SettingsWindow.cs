@@ -111,7 +111,7 @@ internal class SettingsWindow : MonoBehaviour
         }
 
         // The title reads the key on every draw, so a rebound key shows up right away.
-        _rect = GUILayout.Window(19796, _rect, DrawWindow, "JaldaTor" + " " + "0.5.1" + "   (" + _toggleKey.Value + " to close)");
+        _rect = GUILayout.Window(19796, _rect, DrawWindow, Plugin.Name + " " + Plugin.Version + "   (" + _toggleKey.Value + " to close)");
     }
 
     private void DrawWindow(int id)
