@@ -16,7 +16,6 @@ public class JobTests
     private static GameObject[] Named(string prefix) =>
         UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject).Where(g => g.name.StartsWith(prefix)).ToArray();
 
-    // J2
     [Fact]
     public void SettingsKeyOpensTheWindowWhoseEditorsChangeTheConfig()
     {
@@ -39,7 +38,6 @@ public class JobTests
         Assert.Empty(Host.GuiControls);
     }
 
-    // J3
     [Fact]
     public void LobbyMenuIsBuiltFromTheLobbyWidgetsAndBoundToTheSettings()
     {
@@ -57,7 +55,7 @@ public class JobTests
         Assert.True(World.Entry<bool>("Win Rules", "RoundWinByTwo").Value);
     }
 
-    // J3: the weapon picker of the lobby menu: check / uncheck all and one weapon's box edit the excluded set.
+    // The weapon picker of the lobby menu: check / uncheck all and one weapon's box edit the excluded set.
     [Fact]
     public void LobbyMenuWeaponPickerEditsTheExcludedWeapons()
     {
@@ -87,7 +85,6 @@ public class JobTests
         Assert.Empty(JaldaTor.Weapons.WeaponRandomizer.Excluded());
     }
 
-    // J6
     [Fact]
     public void ModifierIsRolledAnnouncedAndShownOnTheBanner()
     {
@@ -100,7 +97,6 @@ public class JobTests
         Assert.Contains(UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>(true), t => t.name == "MapText" && t.text.Contains("\n"));
     }
 
-    // J7
     [Fact]
     public void HeadhunterChangesTheStatsOfTheWeaponsInPlay()
     {
@@ -113,7 +109,6 @@ public class JobTests
         Assert.All(weapons, w => Assert.True(w.damage < 20f && w.headMultiplier > 2f));
     }
 
-    // J8
     [Fact]
     public void TanishaHalvesEveryPlayer()
     {
@@ -126,7 +121,6 @@ public class JobTests
         Assert.All(players, p => Assert.Equal(0.5f, p.transform.localScale.x, 3));
     }
 
-    // J9
     [Fact]
     public void SixPlayersGetSpawnPointsOfTheirOwnAndTheListIsSaved()
     {
@@ -140,7 +134,7 @@ public class JobTests
         Assert.Contains("[Warehouse]", File.ReadAllText(Path.Combine(World.Folder, "JaldaTor.spawns.txt")));
     }
 
-    // J9: callers move an added point (placed and saved from then on); the map's own points are not moved.
+    // Callers move an added point (placed and saved from then on); the map's own points are not moved.
     [Fact]
     public void MovedSpawnPointIsPlacedAndSaved()
     {
@@ -154,7 +148,7 @@ public class JobTests
         Assert.Contains("Placed 5.00 0.20 5.00 90", File.ReadAllText(Path.Combine(World.Folder, "JaldaTor.spawns.txt")));
     }
 
-    // J10: slots 4 and 5 stand left and right of the host's side of the row, their plates and characters follow
+    // Slots 4 and 5 stand left and right of the host's side of the row, their plates and characters follow
     // them; with Preview on, the two empty slots of both rows get stand-in cards. Back at four players, the four
     // slots are at the game's places and the plates at the game's scale.
     [Fact]
@@ -182,7 +176,7 @@ public class JobTests
         Assert.Equal(scales, Enumerable.Range(0, 4).Select(id => Named("Marker" + id).Single().transform.localScale));
     }
 
-    // J11: the points HUD and the tab scores show teams 5 and 6, also when players 1 to 4 pair up into two teams so
+    // The points HUD and the tab scores show teams 5 and 6, also when players 1 to 4 pair up into two teams so
     // only four teams play; the victory leaderboard and rematch names fit six.
     [Fact]
     public void ScoreDisplaysShowSixPlayers()

@@ -8,7 +8,7 @@ namespace JaldaTor.Tests;
 
 public class StartTests
 {
-    // J1: the config is bound to its file, every patch class applies and the load is logged.
+    // The config is bound to its file, every patch class applies and the load is logged.
     [Fact]
     public void AwakeBindsTheConfigAppliesThePatchesAndLogsTheLoad()
     {
