@@ -75,12 +75,9 @@ public class EffectTests
             UnityEngine.Random.InitState(seed);
             GameManager.Instance.StartGame();
         }
-        var prefab = Host.Asset("Rifle");
-        prefab.AddComponent<BoxCollider>();
-        prefab.AddComponent<ItemBehaviour>();
-        var rifle = prefab.AddComponent<Weapon>();
+        var rifle = SpawnerManager.WeaponPrefabs.First(p => p.name == "AK-K").GetComponent<Weapon>();
         (rifle.reloadWeapon, rifle.ammoCharge) = (true, 8);
-        var copy = SpawnerManager.SpawnCopy(prefab, Body(0).transform.position, Quaternion.identity).GetComponent<Weapon>();
+        var copy = SpawnerManager.SpawnCopy(rifle.gameObject, Body(0).transform.position, Quaternion.identity).GetComponent<Weapon>();
         Assert.Equal(3, copy.ammoCharge);
         Assert.True(Hands(0).PickUp(copy.gameObject));
         Hands(0).RightHandDrop();
